@@ -6,7 +6,7 @@ namespace Garletor.Tools.Chainer
     using System.Windows.Forms;
 
     using Garletor.Tools.Msi;
-    using Garletor.Tools.Msi.API;
+    using static Garletor.Tools.Msi.API;
 
     /// <summary>Provides methods for integrating an MSI package's UI with an external interface.</summary>
     /// <remarks>When Windows Installer calls the message handler function, the internal GUI messages appear via the external handler's events.

@@ -5,11 +5,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Security.AccessControl;
-using System.Windows.Forms;
 using Garletor.Tools.Chainer.Customisation;
 using Garletor.Tools.Common;
 using Garletor.Tools.Msi;
-using Garletor.Tools.Msi.API;
+using static Garletor.Tools.Msi.API;
 
 
 namespace Garletor.Tools.Chainer
@@ -54,19 +53,25 @@ namespace Garletor.Tools.Chainer
             new Dictionary<string, TokenString>();
         private readonly MSIUI MSIUIInstance;
         private readonly bool isPackageTracked;
+        /// <summary>
+        /// Such a package knows its upgrade code and finds its installed product by family, as a
+        /// tracked one does, without taking part in tracking.
+        /// </summary>
+        private readonly bool removeAnyVersion;
 
-        internal MSIPackage(string name, bool isTracked, TokenString pathToPackage): 
+        internal MSIPackage(string name, bool isTracked, TokenString pathToPackage, bool removeAnyVersion): 
             base(name, pathToPackage)
         {
             Trace.WriteLine("In MSIPackage.MSIPackage");
             isPackageTracked = isTracked;
+            this.removeAnyVersion = removeAnyVersion;
             MSIUIInstance = new MSIUI(Cancel);
             PathString MSIPath = 
                 new PathString(pathToPackage.Expand());
             string tempString;
 
             // Find the upgrade code, if the MSI is intended for multiple installation packages.
-            if (isTracked)
+            if (isTracked || removeAnyVersion)
             {
                 tempString = ExtractPropertyValue(MSIPath, "UpgradeCode");
                 if (tempString == "")
@@ -103,12 +108,12 @@ namespace Garletor.Tools.Chainer
                                                 productVersion.Minor,
                                                 productVersion.Build);
             // For a package read from disk: the product code is always set, and the upgrade code
-            // is set exactly when the package is tracked.
+            // is set exactly when the package is tracked or removes any version.
             Trace.Assert(productVersion != null && 
                          productCodeGuid != System.Guid.Empty && 
-                         ((isPackageTracked && 
+                         (((isPackageTracked || removeAnyVersion) && 
                              upgradeCode != System.Guid.Empty) || 
-                          (!isPackageTracked && 
+                          (!isPackageTracked && !removeAnyVersion && 
                              upgradeCode == System.Guid.Empty)));
             Trace.WriteLine("Out MSIPackage.MSIPackage");
         }
@@ -118,7 +123,7 @@ namespace Garletor.Tools.Chainer
         /// placeholder under the temp folder and productVersion stays null. Only removal, repair
         /// and state queries can work from this form, because install needs the file.
         /// </summary>
-        internal MSIPackage(string name, bool isTracked, System.Guid identifyingGuid):
+        internal MSIPackage(string name, bool isTracked, System.Guid identifyingGuid, bool removeAnyVersion):
             base(name, new TokenString(DUMMY_PACKAGE_PATH.ToString()))
         {
             Trace.WriteLine("In MSIPackage.MSIPackage");
@@ -127,11 +132,12 @@ namespace Garletor.Tools.Chainer
                 throw new System.ArgumentException("MSIPackage guid cannot be empty.");
             }
             isPackageTracked = isTracked;
+            this.removeAnyVersion = removeAnyVersion;
             MSIUIInstance = new MSIUI(Cancel);
-            // A tracked package keeps the GUID as its upgrade code and an empty product code; an
-            // untracked one keeps it as its product code. The invariant asserted below relies on
-            // this split.
-            if (isTracked)
+            // A tracked package, or one that removes any version, keeps the GUID as its upgrade
+            // code and an empty product code; any other keeps it as its product code. The
+            // invariant asserted below relies on this split.
+            if (isTracked || removeAnyVersion)
             {
                 productCodeGuid = System.Guid.Empty;
                 upgradeCode = identifyingGuid;
@@ -143,10 +149,10 @@ namespace Garletor.Tools.Chainer
             }
             productVersion = null;
             Trace.Assert(productVersion == null && 
-                         ((isPackageTracked && 
+                         (((isPackageTracked || removeAnyVersion) && 
                              upgradeCode != System.Guid.Empty && 
                              productCodeGuid == System.Guid.Empty) || 
-                          (!isPackageTracked && 
+                          (!isPackageTracked && !removeAnyVersion && 
                              upgradeCode == System.Guid.Empty && 
                              productCodeGuid != System.Guid.Empty)));
             Trace.WriteLine("Out MSIPackage.MSIPackage");
@@ -797,7 +803,7 @@ namespace Garletor.Tools.Chainer
         private ProductInstance InstalledInstance()
         {
             ProductSpy productSpy = new ProductSpy();
-            if (!isPackageTracked)
+            if (!isPackageTracked && !removeAnyVersion)
             {
                 return productSpy.Product(productCodeGuid);
             }

@@ -55,6 +55,7 @@ namespace Garletor.Tools.Chainer
             // The file is shared by every suite on the machine. It is kept per machine, not per
             // user, so suites run by different users see the same registrations.
             packageTrackingFilePath /= new PathString(@"Drarovex\Chainer\PackageTracking.xml");
+            System.IO.Directory.CreateDirectory(packageTrackingFilePath.Parent().ToString());
             // A new file always starts with the phantom suite. Because of that, phantom
             // registration always finds its Suite element.
             if (!System.IO.File.Exists(packageTrackingFilePath.ToString()))

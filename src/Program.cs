@@ -262,7 +262,7 @@ namespace Garletor.Tools.Chainer
                 if (argumentReader.UILevel == UserInterfaceLevel.Full ||
                     argumentReader.UILevel == UserInterfaceLevel.Reduced)
                 {
-                    splashScreen = new SplashScreen(Application.StartupPath + @"\GARLETORSplash.png");
+                    splashScreen = new SplashScreen(System.IO.Path.Combine(Application.StartupPath, "GARLETORSplash.png"));
                     splashScreen.Reveal();
                 }
 

@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using log4net.Core;
 using NDesk.Options;
 using Garletor.Tools.Chainer.Customisation;
 using Garletor.Tools.Common;
-using Garletor.Tools.Msi.API;
+using static Garletor.Tools.Msi.API;
 
 namespace Garletor.Tools.Chainer
 {
@@ -293,8 +294,9 @@ namespace Garletor.Tools.Chainer
             if (ErrorText == null)
             {
                 // The loop does not stop on a hit, so with several unknown options the last one
-                // checked is the one reported.
-                foreach (string option in OptionMap.Keys)
+                // checked is the one reported. The parse leaves an unknown option among the
+                // arguments, where it is the word that starts with '-'.
+                foreach (string option in OptionMap.Keys.Concat(ArgumentList.Where(arg => arg.StartsWith("-"))))
                 {
                     if (Array.IndexOf(validOptions, option) == -1)
                     {

@@ -1,6 +1,7 @@
 namespace Garletor.Tools.Chainer
 {
     using Garletor.Tools.Chainer.Customisation;
+    using Garletor.Tools.Chainer.Properties;
     using System;
     using System.Diagnostics;
     using System.Drawing;

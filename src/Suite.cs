@@ -14,7 +14,7 @@ using Garletor.Tools.Chainer.Customisation;
 using Garletor.Tools.Chainer.Packages;
 using Garletor.Tools.Chainer.Workflows;
 using Garletor.Tools.Common;
-using Garletor.Tools.Msi.API;
+using static Garletor.Tools.Msi.API;
 
 namespace Garletor.Tools.Chainer
 {
@@ -713,13 +713,13 @@ namespace Garletor.Tools.Chainer
 		/// Process an MSI package node.
 		/// </summary>
 		/// <param name="packageNode">Node for an MSI package.</param>
-		private MsiPackage ParseMSIPackage(XPathNavigator packageNode) {
+		private MSIPackage ParseMSIPackage(XPathNavigator packageNode) {
 			IList<TokenString> files = new List<TokenString>();
 			foreach (XPathNavigator fileNode in packageNode.SelectChildren("File", SUITE_NAMESPACE)) {
 				files.Add(ParseTokenString(fileNode));
 			}
 
-			MsiPackage result;
+			MSIPackage result;
 			// If the first source file is present we don't need to know anything about the
 			// MSI.
 			bool msiDefAvailable = File.Exists(files[0].Expand());
@@ -742,7 +742,7 @@ namespace Garletor.Tools.Chainer
 				if (msiProductCode != Guid.Empty || packageID != Guid.Empty) {
 					Program.Logger.Log.Warn(string.Format(REPORT_EXTRANEOUS_MSI_CODES, name));
 				}
-				result = new MsiPackage(name, track, files[0], removeAnyVersion);
+				result = new MSIPackage(name, track, files[0], removeAnyVersion);
 			} else if (track || removeAnyVersion) {
 				// Check for developer errors
 				if (packageID == Guid.Empty) {
@@ -751,7 +751,7 @@ namespace Garletor.Tools.Chainer
 				if (msiProductCode != Guid.Empty) {
 					Program.Logger.Log.Warn(string.Format(REPORT_EXTRANEOUS_PRODUCT_CODE, name));
 				}
-				result = new MsiPackage(name, track, packageID, removeAnyVersion);
+				result = new MSIPackage(name, track, packageID, removeAnyVersion);
 			} else {
 				// Check for developer errors
 				if (msiProductCode == Guid.Empty) {
@@ -760,7 +760,7 @@ namespace Garletor.Tools.Chainer
 				if (packageID != Guid.Empty) {
 					Program.Logger.Log.Warn(string.Format(REPORT_EXTRANEOUS_UPGRADE_CODE, name));
 				}
-				result = new MsiPackage(name, track, msiProductCode, removeAnyVersion);
+				result = new MSIPackage(name, track, msiProductCode, removeAnyVersion);
 			}
 			// The first file was already passed to the constructor, so only the remaining files
 			// are added.
@@ -883,14 +883,11 @@ namespace Garletor.Tools.Chainer
 			
 			// Check whether there that are any content elements
 			XPathNavigator element = taskNode.SelectSingleNode("chn:DataCollection", nsManager);   // optional
-			// With no DataCollection element, the task gets two empty workflows. Any
-			// SystemAlteration content and the ARP steps are then not added for this task.
-			if (element == null) {
-				return new Task(operation, new DataCollectionWorkflow(), new SystemAlterationWorkflow(operation));
-			}
-			// Process data collection if there is some
+			// Process data collection if there is some. An absent element gives an empty workflow.
 			DataCollectionWorkflow dataCollection = new DataCollectionWorkflow();
-			ParseWorkflow(element, dataCollection);
+			if (element != null) {
+				ParseWorkflow(element, dataCollection);
+			}
 			
 			// System alteration...
 			element = taskNode.SelectSingleNode("chn:SystemAlteration", nsManager);   // optional
@@ -901,7 +898,9 @@ namespace Garletor.Tools.Chainer
 					systemAlteration.AddStep(new RegisterARPStep(systemRegistration));
 				}
 			}
-			ParseWorkflow(element, systemAlteration);
+			if (element != null) {
+				ParseWorkflow(element, systemAlteration);
+			}
 			// Include ARP deregistration if defined for removals
 			if (systemRegistration != null) {
 				if (operation == Task.TaskOperation.Removal) {

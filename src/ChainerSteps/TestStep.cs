@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Garletor.Tools.Chainer.Customisation;
 using Garletor.Tools.Common;
 using log4net;
 
