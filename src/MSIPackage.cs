@@ -67,7 +67,7 @@ namespace Garletor.Tools.Chainer
             this.removeAnyVersion = removeAnyVersion;
             MSIUIInstance = new MSIUI(Cancel);
             PathString MSIPath = 
-                new PathString(pathToPackage.Expand());
+                ExpandedPackageSourcePath;
             string tempString;
 
             // Find the upgrade code, if the MSI is intended for multiple installation packages.

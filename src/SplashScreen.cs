@@ -117,7 +117,7 @@ namespace Garletor.Tools.Chainer
 			this.Name = "SplashScreen";
 			this.ShowInTaskbar = false;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-			this.Activated += new System.EventHandler( this.SplashScreen_Activated );
+			this.Shown += new System.EventHandler( this.SplashScreen_Activated );
 			this.ResumeLayout( false );
 
 		}

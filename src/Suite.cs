@@ -721,8 +721,9 @@ namespace Garletor.Tools.Chainer
 
 			MSIPackage result;
 			// If the first source file is present we don't need to know anything about the
-			// MSI.
-			bool msiDefAvailable = File.Exists(files[0].Expand());
+			// MSI. A relative path is taken from the suite's folder, as the package takes it.
+			bool msiDefAvailable = File.Exists(new PathString(files[0].Expand()).Resolve(
+				new FileSpy().SpecialFolderPath(FileSpy.SpecialFolder.SuitesDirectory)).ToString());
 			// "true" and "1" are the XML Schema spellings of true.
 			bool track = (packageNode.GetAttribute("Track", "") == "true" || packageNode.GetAttribute("Track", "") == "1");
 			bool removeAnyVersion = (packageNode.GetAttribute("RemoveAnyVersion", "") == "true" || packageNode.GetAttribute("RemoveAnyVersion", "") == "1");

@@ -5,9 +5,9 @@
  *
  * Packages are read with libmsi. Installed products are plain key=value files named
  * <ProductCode>.product in $MSI_STANDIN_STATE (default /var/tmp/msi-standin). Operations report
- * their standard actions to the external UI handler and to the log, pausing
- * $MSI_STANDIN_DELAY_MS milliseconds (default 0) after each action. Strings are UTF-8; buffer
- * lengths count bytes. Return codes are Windows error numbers.
+ * their standard actions to the external UI handler and to the log, pausing $MSI_STANDIN_DELAY_MS
+ * milliseconds (default 0) after each action. Strings are UTF-8 and buffer lengths count bytes;
+ * return codes are Windows error numbers.
  */
 #include <libmsi.h>
 #include <glib.h>
@@ -24,13 +24,13 @@ typedef uintptr_t MSIHANDLE;
 typedef int (*INSTALLUI_HANDLER_RECORD)(void *context, unsigned messageType, MSIHANDLE record);
 
 enum {
-    ERROR_SUCCESS = 0, ERROR_INVALID_HANDLE = 6, ERROR_INVALID_PARAMETER = 87,
-    ERROR_OPEN_FAILED = 110, ERROR_MORE_DATA = 234, ERROR_NO_MORE_ITEMS = 259,
-    ERROR_INSTALL_USEREXIT = 1602, ERROR_INSTALL_FAILURE = 1603, ERROR_UNKNOWN_PRODUCT = 1605,
-    ERROR_UNKNOWN_FEATURE = 1606, ERROR_UNKNOWN_PROPERTY = 1608, ERROR_BAD_QUERY_SYNTAX = 1615,
-    ERROR_INSTALL_ALREADY_RUNNING = 1618, ERROR_INSTALL_PACKAGE_OPEN_FAILED = 1619,
-    ERROR_INSTALL_PACKAGE_INVALID = 1620, ERROR_INSTALL_LOG_FAILURE = 1622,
-    ERROR_FUNCTION_FAILED = 1627, ERROR_PRODUCT_VERSION = 1638, ERROR_INVALID_COMMAND_LINE = 1639
+    ERROR_SUCCESS = 0, ERROR_INVALID_HANDLE = 6, ERROR_INVALID_PARAMETER = 87, ERROR_OPEN_FAILED = 110,
+    ERROR_MORE_DATA = 234, ERROR_NO_MORE_ITEMS = 259, ERROR_INSTALL_USEREXIT = 1602,
+    ERROR_INSTALL_FAILURE = 1603, ERROR_UNKNOWN_PRODUCT = 1605, ERROR_UNKNOWN_FEATURE = 1606,
+    ERROR_UNKNOWN_PROPERTY = 1608, ERROR_BAD_QUERY_SYNTAX = 1615, ERROR_INSTALL_ALREADY_RUNNING = 1618,
+    ERROR_INSTALL_PACKAGE_OPEN_FAILED = 1619, ERROR_INSTALL_PACKAGE_INVALID = 1620,
+    ERROR_INSTALL_LOG_FAILURE = 1622, ERROR_FUNCTION_FAILED = 1627, ERROR_PRODUCT_VERSION = 1638,
+    ERROR_INVALID_COMMAND_LINE = 1639
 };
 
 #define MSG_ACTIONSTART 0x08000000u
@@ -57,88 +57,65 @@ typedef struct {
     guint ntypes;
     gboolean executed;      /* view */
     int count;              /* record: fields 1..count */
-    char **fields;          /* record: fields[0..count]; field 0 is the template; NULL reads "" */
+    char **fields;          /* record: fields[0..count], field 0 the template; NULL reads as "" */
 } Object;
 
-static GRecMutex handle_lock;
+static GRecMutex handle_lock;   /* held by every handle function, never while a handler runs */
 static GHashTable *handles;
 static MSIHANDLE next_handle = 1;
 
-static MSIHANDLE handle_new(Object *o)
-{
+static MSIHANDLE handle_new(Object *o) {
     g_rec_mutex_lock(&handle_lock);
-    if (!handles)
-        handles = g_hash_table_new(NULL, NULL);
+    if (!handles) handles = g_hash_table_new(NULL, NULL);
     MSIHANDLE h = next_handle++;
     g_hash_table_insert(handles, (gpointer)h, o);
     g_rec_mutex_unlock(&handle_lock);
     return h;
 }
 
-/* The object of a handle if it is of that kind; the caller holds handle_lock. */
-static Object *handle_get(MSIHANDLE h, int kind)
-{
+static Object *handle_get(MSIHANDLE h, int kind) {
     Object *o = handles && h ? g_hash_table_lookup(handles, (gpointer)h) : NULL;
     return o && o->kind == kind ? o : NULL;
 }
 
-static void object_free(Object *o)
-{
-    if (o->query) {
-        if (o->executed)
-            libmsi_query_close(o->query, NULL);
-        g_object_unref(o->query);
-    }
-    if (o->db)
-        g_object_unref(o->db);
+static void object_free(Object *o) {
+    if (o->query && o->executed) libmsi_query_close(o->query, NULL);
+    g_clear_object(&o->query);
+    g_clear_object(&o->db);
     g_strfreev(o->types);
-    for (int i = 0; o->fields && i <= o->count; i++)
-        g_free(o->fields[i]);
-    g_free(o->fields);
-    g_free(o);
+    for (int i = 0; o->fields && i <= o->count; i++) g_free(o->fields[i]);
+    g_free(o->fields); g_free(o);
 }
 
-static Object *record_alloc(int count)
-{
+static Object *object_new(int kind, int count) {
     Object *o = g_new0(Object, 1);
-    o->kind = H_RECORD;
+    o->kind = kind;
     o->count = count;
-    o->fields = g_new0(char *, count + 1);
+    o->fields = kind == H_RECORD ? g_new0(char *, count + 1) : NULL;
     return o;
 }
 
-/* A record of count string fields (given after the count) with a template in field 0. */
-static MSIHANDLE record_new(const char *tmpl, int count, ...)
-{
-    Object *o = record_alloc(count);
-    va_list ap;
-    va_start(ap, count);
+/* A record with a template in field 0 and count string fields, given after the count. */
+static MSIHANDLE record_new(const char *tmpl, int count, ...) {
+    Object *o = object_new(H_RECORD, count);
+    va_list ap; va_start(ap, count);
     o->fields[0] = g_strdup(tmpl);
-    for (int i = 1; i <= count; i++)
-        o->fields[i] = g_strdup(va_arg(ap, const char *));
+    for (int i = 1; i <= count; i++) o->fields[i] = g_strdup(va_arg(ap, const char *));
     va_end(ap);
     return handle_new(o);
 }
 
-static const char *field(const Object *r, int i)
-{
+static const char *field(const Object *r, int i) {
     return i >= 0 && i <= r->count && r->fields[i] ? r->fields[i] : "";
 }
 
 /* Field 0 with [n] replaced by field n; an empty field 0 gives "1: v1 2: v2 ". */
-static char *record_format(const Object *r)
-{
+static char *record_format(const Object *r) {
     GString *out = g_string_new(NULL);
-    const char *p = field(r, 0);
-    if (!*p) {
-        for (int i = 1; i <= r->count; i++)
-            g_string_append_printf(out, "%d: %s ", i, field(r, i));
-        return g_string_free(out, FALSE);
-    }
+    const char *p = field(r, 0), *q;
+    for (int i = 1; !*p && i <= r->count; i++) g_string_append_printf(out, "%d: %s ", i, field(r, i));
     while (*p) {
-        const char *q = p + 1;
-        while (*p == '[' && g_ascii_isdigit(*q))
-            q++;
+        for (q = p + 1; *p == '[' && g_ascii_isdigit(*q); q++) ;
         if (*p == '[' && q > p + 1 && *q == ']') {
             g_string_append(out, field(r, atoi(p + 1)));
             p = q + 1;
@@ -150,44 +127,34 @@ static char *record_format(const Object *r)
 }
 
 /* The Windows buffer convention: *len is the buffer size on entry and the value's length after. */
-static int copy_out(const char *value, char *buf, int *len)
-{
-    if (!len)
-        return buf ? ERROR_INVALID_PARAMETER : ERROR_SUCCESS;
+static int copy_out(const char *value, char *buf, int *len) {
+    if (!len) return buf ? ERROR_INVALID_PARAMETER : ERROR_SUCCESS;
     size_t n = strlen(value);
-    if (!buf || *len <= 0 || n >= (size_t)*len) {
-        if (buf && *len > 0) {
-            size_t k = (size_t)*len - 1;
-            while (k > 0 && ((unsigned char)value[k] & 0xC0) == 0x80)
-                k--;                                /* no split UTF-8 sequence */
-            memcpy(buf, value, k);
-            buf[k] = '\0';
-        }
-        *len = (int)n;
-        return ERROR_MORE_DATA;
+    if (buf && *len > 0 && n < (size_t)*len) {
+        memcpy(buf, value, n + 1); *len = (int)n;
+        return ERROR_SUCCESS;
     }
-    memcpy(buf, value, n + 1);
+    if (buf && *len > 0) {
+        size_t k = (size_t)*len - 1;
+        while (k > 0 && ((unsigned char)value[k] & 0xC0) == 0x80)
+            k--;                                    /* no cut UTF-8 sequence */
+        memcpy(buf, value, k); buf[k] = '\0';
+    }
     *len = (int)n;
-    return ERROR_SUCCESS;
+    return ERROR_MORE_DATA;
 }
 
-int MsiCloseHandle(MSIHANDLE handle)
-{
-    if (!handle)
-        return ERROR_SUCCESS;
+int MsiCloseHandle(MSIHANDLE handle) {
+    if (!handle) return ERROR_SUCCESS;
     g_rec_mutex_lock(&handle_lock);
     Object *o = handles ? g_hash_table_lookup(handles, (gpointer)handle) : NULL;
-    if (o)
-        g_hash_table_remove(handles, (gpointer)handle);
+    if (o) g_hash_table_remove(handles, (gpointer)handle);
     g_rec_mutex_unlock(&handle_lock);
-    if (!o)
-        return ERROR_INVALID_HANDLE;
-    object_free(o);
-    return ERROR_SUCCESS;
+    if (o) object_free(o);
+    return o ? ERROR_SUCCESS : ERROR_INVALID_HANDLE;
 }
 
-int MsiRecordGetFieldCount(MSIHANDLE record)
-{
+int MsiRecordGetFieldCount(MSIHANDLE record) {
     g_rec_mutex_lock(&handle_lock);
     Object *r = handle_get(record, H_RECORD);
     int n = r ? r->count : -1;
@@ -195,8 +162,7 @@ int MsiRecordGetFieldCount(MSIHANDLE record)
     return n;
 }
 
-int MsiRecordGetString(MSIHANDLE record, int fieldIndex, char *buf, int *len)
-{
+int MsiRecordGetString(MSIHANDLE record, int fieldIndex, char *buf, int *len) {
     g_rec_mutex_lock(&handle_lock);
     Object *r = handle_get(record, H_RECORD);
     int rc = r ? copy_out(field(r, fieldIndex), buf, len) : ERROR_INVALID_HANDLE;
@@ -204,53 +170,41 @@ int MsiRecordGetString(MSIHANDLE record, int fieldIndex, char *buf, int *len)
     return rc;
 }
 
-int MsiFormatRecord(MSIHANDLE install, MSIHANDLE record, char *buf, int *len)
-{
-    (void)install;  /* there are no install sessions: only [n] field references are formatted */
+int MsiFormatRecord(MSIHANDLE install, MSIHANDLE record, char *buf, int *len) {
+    (void)install;          /* no install sessions here: only [n] field references are formatted */
     g_rec_mutex_lock(&handle_lock);
     Object *r = handle_get(record, H_RECORD);
     char *text = r ? record_format(r) : NULL;
     g_rec_mutex_unlock(&handle_lock);
-    if (!text)
-        return ERROR_INVALID_HANDLE;
-    int rc = copy_out(text, buf, len);
+    int rc = text ? copy_out(text, buf, len) : ERROR_INVALID_HANDLE;
     g_free(text);
     return rc;
 }
 
 /* ---- Databases and views (libmsi) ----------------------------------------------------------- */
 
-static LibmsiDatabase *open_db(const char *path)
-{
+static LibmsiDatabase *open_db(const char *path) {
     GError *error = NULL;
-    if (!path || !g_file_test(path, G_FILE_TEST_IS_REGULAR) || g_access(path, R_OK) != 0)
-        return NULL;
+    if (!path || !g_file_test(path, G_FILE_TEST_IS_REGULAR) || g_access(path, R_OK) != 0) return NULL;
     LibmsiDatabase *db = libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, &error);
     g_clear_error(&error);
     return db;
 }
 
-int MsiOpenDatabase(const char *path, const char *persist, MSIHANDLE *database)
-{
-    if (!path || !database)
-        return ERROR_INVALID_PARAMETER;
+int MsiOpenDatabase(const char *path, const char *persist, MSIHANDLE *database) {
+    if (!path || !database) return ERROR_INVALID_PARAMETER;
     *database = 0;
-    if (persist)            /* only MSIDBOPEN_READONLY (0) is served */
-        return ERROR_INVALID_PARAMETER;
+    if (persist) return ERROR_INVALID_PARAMETER;    /* only MSIDBOPEN_READONLY (0) is served */
     LibmsiDatabase *db = open_db(path);
-    if (!db)
-        return ERROR_OPEN_FAILED;
-    Object *o = g_new0(Object, 1);
-    o->kind = H_DATABASE;
+    if (!db) return ERROR_OPEN_FAILED;
+    Object *o = object_new(H_DATABASE, 0);
     o->db = db;
     *database = handle_new(o);
     return ERROR_SUCCESS;
 }
 
-int MsiDatabaseOpenView(MSIHANDLE database, const char *query, MSIHANDLE *view)
-{
-    if (!query || !view)
-        return ERROR_INVALID_PARAMETER;
+int MsiDatabaseOpenView(MSIHANDLE database, const char *query, MSIHANDLE *view) {
+    if (!query || !view) return ERROR_INVALID_PARAMETER;
     *view = 0;
     g_rec_mutex_lock(&handle_lock);
     Object *d = handle_get(database, H_DATABASE);
@@ -259,53 +213,44 @@ int MsiDatabaseOpenView(MSIHANDLE database, const char *query, MSIHANDLE *view)
     int rc = !d ? ERROR_INVALID_HANDLE : !q ? ERROR_BAD_QUERY_SYNTAX : ERROR_SUCCESS;
     g_clear_error(&error);
     if (q) {
-        Object *o = g_new0(Object, 1);
-        o->kind = H_VIEW;
-        o->db = g_object_ref(d->db);
+        Object *o = object_new(H_VIEW, 0);
+        o->db = g_object_ref(d->db);        /* the view outlives a closed database handle */
         o->query = q;
         LibmsiRecord *types = libmsi_query_get_column_info(q, LIBMSI_COL_INFO_TYPES, &error);
         g_clear_error(&error);
-        if (types) {
-            o->ntypes = libmsi_record_get_field_count(types);
-            o->types = g_new0(char *, o->ntypes + 1);
-            for (guint i = 1; i <= o->ntypes; i++)
-                o->types[i - 1] = libmsi_record_get_string(types, i);
-            g_object_unref(types);
-        }
+        o->ntypes = types ? libmsi_record_get_field_count(types) : 0;
+        o->types = g_new0(char *, o->ntypes + 1);
+        for (guint i = 1; i <= o->ntypes; i++) o->types[i - 1] = libmsi_record_get_string(types, i);
+        g_clear_object(&types);
         *view = handle_new(o);
     }
     g_rec_mutex_unlock(&handle_lock);
     return rc;
 }
 
-int MsiViewExecute(MSIHANDLE view, MSIHANDLE params)
-{
+int MsiViewExecute(MSIHANDLE view, MSIHANDLE params) {
     g_rec_mutex_lock(&handle_lock);
     Object *v = handle_get(view, H_VIEW), *p = params ? handle_get(params, H_RECORD) : NULL;
     int rc = ERROR_INVALID_HANDLE;
     if (v && (p || !params)) {
         /* always a record: libmsi crashes on a query with markers (?) and no record */
         LibmsiRecord *args = libmsi_record_new(p ? p->count : 0);
-        for (int i = 1; p && i <= p->count; i++)
-            if (p->fields[i])
-                libmsi_record_set_string(args, i, p->fields[i]);
-        if (v->executed)
-            libmsi_query_close(v->query, NULL);
         GError *error = NULL;
+        for (int i = 1; p && i <= p->count; i++)
+            if (p->fields[i]) libmsi_record_set_string(args, i, p->fields[i]);
+        if (v->executed) libmsi_query_close(v->query, NULL);
         v->executed = libmsi_query_execute(v->query, args, &error);
         rc = v->executed ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
-        g_clear_error(&error);
-        g_object_unref(args);
+        g_clear_error(&error); g_object_unref(args);
     }
     g_rec_mutex_unlock(&handle_lock);
     return rc;
 }
 
-/* One fetched value as text: integer columns through get_int, streams are not read. */
-static char *row_value(LibmsiRecord *row, guint i, const char *type)
-{
-    if (libmsi_record_is_null(row, i))
-        return NULL;
+/* A fetched value as text: integer columns through get_int (get_string would also print them),
+   stream columns are not read (get_string gives NULL and a warning for them). */
+static char *row_value(LibmsiRecord *row, guint i, const char *type) {
+    if (libmsi_record_is_null(row, i)) return NULL;
     switch (g_ascii_tolower(type[0])) {
     case 'i': return g_strdup_printf("%d", libmsi_record_get_int(row, i));
     case 'v': return NULL;
@@ -313,42 +258,34 @@ static char *row_value(LibmsiRecord *row, guint i, const char *type)
     }
 }
 
-int MsiViewFetch(MSIHANDLE view, MSIHANDLE *record)
-{
-    if (!record)
-        return ERROR_INVALID_PARAMETER;
+int MsiViewFetch(MSIHANDLE view, MSIHANDLE *record) {
+    if (!record) return ERROR_INVALID_PARAMETER;
     *record = 0;
     g_rec_mutex_lock(&handle_lock);
     Object *v = handle_get(view, H_VIEW);
     int rc = !v ? ERROR_INVALID_HANDLE : !v->executed ? ERROR_FUNCTION_FAILED : ERROR_SUCCESS;
-    if (rc == ERROR_SUCCESS) {
-        GError *error = NULL;
-        LibmsiRecord *row = libmsi_query_fetch(v->query, &error);
-        if (row) {
-            guint n = libmsi_record_get_field_count(row);
-            Object *r = record_alloc((int)n);
-            for (guint i = 1; i <= n; i++)
-                r->fields[i] = row_value(row, i, i <= v->ntypes ? v->types[i - 1] : "s");
-            g_object_unref(row);
-            *record = handle_new(r);
-        } else {
-            rc = error ? ERROR_FUNCTION_FAILED : ERROR_NO_MORE_ITEMS;
-        }
-        g_clear_error(&error);
+    GError *error = NULL;
+    LibmsiRecord *row = rc ? NULL : libmsi_query_fetch(v->query, &error);
+    if (!rc && !row) rc = error ? ERROR_FUNCTION_FAILED : ERROR_NO_MORE_ITEMS;
+    if (row) {
+        guint n = libmsi_record_get_field_count(row);
+        Object *r = object_new(H_RECORD, (int)n);
+        for (guint i = 1; i <= n; i++)
+            r->fields[i] = row_value(row, i, i <= v->ntypes ? v->types[i - 1] : "s");
+        g_object_unref(row);
+        *record = handle_new(r);
     }
+    g_clear_error(&error);
     g_rec_mutex_unlock(&handle_lock);
     return rc;
 }
 
-/* ---- Packages ------------------------------------------------------------------------------- */
+/* ---- Packages, codes, versions -------------------------------------------------------------- */
 
-typedef struct {
-    char *code, *version, *upgrade, *name;
-    GPtrArray *features;
-} Package;
+typedef struct { const char *path; char *code, *version, *upgrade, *name; GPtrArray *features; } Package;
 
-static char *db_property(LibmsiDatabase *db, const char *name)
-{
+/* A Property value, the name passed as a parameter of the query. */
+static char *db_property(LibmsiDatabase *db, const char *name) {
     GError *error = NULL;
     char *value = NULL;
     LibmsiRecord *arg = libmsi_record_new(1), *row;
@@ -356,84 +293,59 @@ static char *db_property(LibmsiDatabase *db, const char *name)
     LibmsiQuery *q = libmsi_query_new(db, "SELECT `Value` FROM `Property` WHERE `Property` = ?", &error);
     gboolean run = q && libmsi_query_execute(q, arg, &error);
     if (run && (row = libmsi_query_fetch(q, &error))) {
-        value = libmsi_record_get_string(row, 1);
-        g_object_unref(row);
+        value = libmsi_record_get_string(row, 1); g_object_unref(row);
     }
-    if (run)
-        libmsi_query_close(q, NULL);
-    if (q)
-        g_object_unref(q);
-    g_object_unref(arg);
-    g_clear_error(&error);
+    if (run) libmsi_query_close(q, NULL);
+    g_clear_object(&q); g_object_unref(arg); g_clear_error(&error);
     return value;
 }
 
-static void package_free(Package *p)
-{
-    g_free(p->code);
-    g_free(p->version);
-    g_free(p->upgrade);
-    g_free(p->name);
-    if (p->features)
-        g_ptr_array_unref(p->features);
-}
-
-static gboolean is_guid(const char *s)
-{
-    if (!s || strlen(s) != 38 || s[0] != '{' || s[37] != '}')
-        return FALSE;
+/* A code of the form {XXXXXXXX-XXXX-XXXX-XXXX-XXXXXXXXXXXX}. */
+static gboolean is_guid(const char *s) {
+    if (!s || strlen(s) != 38 || s[0] != '{' || s[37] != '}') return FALSE;
     for (int i = 1; i < 37; i++)
-        if (i == 9 || i == 14 || i == 19 || i == 24 ? s[i] != '-' : !g_ascii_isxdigit(s[i]))
-            return FALSE;
+        if (i == 9 || i == 14 || i == 19 || i == 24 ? s[i] != '-' : !g_ascii_isxdigit(s[i])) return FALSE;
     return TRUE;
 }
 
-/* A product or upgrade code in its stored form (upper case), or NULL when it is not a GUID. */
-static char *norm_code(const char *s)
-{
-    return is_guid(s) ? g_ascii_strup(s, -1) : NULL;
-}
+/* A product or upgrade code in its recorded form (upper case), or NULL when it is not a GUID. */
+static char *norm_code(const char *s) { return is_guid(s) ? g_ascii_strup(s, -1) : NULL; }
 
-static int package_read(const char *path, Package *p)
-{
-    LibmsiDatabase *db = open_db(path);
-    if (!db)
-        return ERROR_INSTALL_PACKAGE_OPEN_FAILED;
+static int package_read(Package *p) {
+    LibmsiDatabase *db = open_db(p->path);
+    GError *error = NULL;
+    LibmsiRecord *row;
+    if (!db) return ERROR_INSTALL_PACKAGE_OPEN_FAILED;
     char *code = db_property(db, "ProductCode"), *upgrade = db_property(db, "UpgradeCode");
     p->code = norm_code(code);
-    p->upgrade = upgrade && *upgrade ? g_ascii_strup(upgrade, -1) : g_strdup("");
+    p->upgrade = g_ascii_strup(upgrade ? upgrade : "", -1);
     p->version = db_property(db, "ProductVersion");
     p->name = db_property(db, "ProductName");
-    if (!p->name)
-        p->name = g_strdup("");
-    g_free(code);
-    g_free(upgrade);
+    if (!p->name) p->name = g_strdup("");
+    g_free(code); g_free(upgrade);
     p->features = g_ptr_array_new_with_free_func(g_free);
-    GError *error = NULL;
     LibmsiQuery *q = libmsi_query_new(db, "SELECT `Feature` FROM `Feature`", &error);
     if (q && libmsi_query_execute(q, NULL, &error)) {
-        LibmsiRecord *row;
         while ((row = libmsi_query_fetch(q, &error))) {
-            g_ptr_array_add(p->features, libmsi_record_get_string(row, 1));
-            g_object_unref(row);
+            g_ptr_array_add(p->features, libmsi_record_get_string(row, 1)); g_object_unref(row);
         }
         libmsi_query_close(q, NULL);
     }
-    if (q)
-        g_object_unref(q);
-    g_clear_error(&error);
-    g_object_unref(db);
+    g_clear_object(&q); g_clear_error(&error); g_object_unref(db);
     return p->code && p->version && *p->version ? ERROR_SUCCESS : ERROR_INSTALL_PACKAGE_INVALID;
 }
 
+static void package_free(Package *p) {
+    g_free(p->code); g_free(p->version); g_free(p->upgrade); g_free(p->name);
+    g_clear_pointer(&p->features, g_ptr_array_unref);
+}
+
 /* Numeric field-by-field comparison of versions such as 1.0.10 and 1.0.9. */
-static int version_cmp(const char *a, const char *b)
-{
+static int version_cmp(const char *a, const char *b) {
     while (*a || *b) {
         char *ea, *eb;
         guint64 x = g_ascii_strtoull(a, &ea, 10), y = g_ascii_strtoull(b, &eb, 10);
-        if (x != y)
-            return x < y ? -1 : 1;
+        if (x != y) return x < y ? -1 : 1;
         a = strchr(ea, '.') ? strchr(ea, '.') + 1 : ea + strlen(ea);
         b = strchr(eb, '.') ? strchr(eb, '.') + 1 : eb + strlen(eb);
     }
@@ -442,79 +354,55 @@ static int version_cmp(const char *a, const char *b)
 
 /* ---- Feature lists and command lines -------------------------------------------------------- */
 
-static gboolean list_has(GPtrArray *a, const char *s)
-{
+static gboolean list_has(GPtrArray *a, const char *s) {
     for (guint i = 0; a && i < a->len; i++)
-        if (!strcmp(a->pdata[i], s))
-            return TRUE;
+        if (!strcmp(a->pdata[i], s)) return TRUE;
     return FALSE;
 }
 
-static GPtrArray *list_parse(const char *csv)
-{
+static GPtrArray *list_parse(const char *csv) {
     GPtrArray *a = g_ptr_array_new_with_free_func(g_free);
     char **parts = g_strsplit(csv ? csv : "", ",", -1);
     for (char **p = parts; *p; p++)
-        if (*g_strstrip(*p) && !list_has(a, *p))
-            g_ptr_array_add(a, g_strdup(*p));
+        if (*g_strstrip(*p) && !list_has(a, *p)) g_ptr_array_add(a, g_strdup(*p));
     g_strfreev(parts);
     return a;
 }
 
-static void list_free(GPtrArray *a)
-{
-    if (a)
-        g_ptr_array_unref(a);
-}
-
-static char *list_join(GPtrArray *a)
-{
+static char *list_join(GPtrArray *a) {
     GString *s = g_string_new(NULL);
-    for (guint i = 0; i < a->len; i++)
-        g_string_append_printf(s, "%s%s", i ? "," : "", (char *)a->pdata[i]);
+    for (guint i = 0; i < a->len; i++) g_string_append_printf(s, "%s%s", i ? "," : "", (char *)a->pdata[i]);
     return g_string_free(s, FALSE);
 }
 
 /* NAME=value pairs; a value may be quoted, with "" for a literal quote. NULL when malformed. */
-static GHashTable *parse_cmdline(const char *cmd)
-{
+static GHashTable *parse_cmdline(const char *cmd) {
     GHashTable *t = g_hash_table_new_full(g_str_hash, g_str_equal, g_free, g_free);
     const char *p = cmd ? cmd : "";
     for (;;) {
-        while (g_ascii_isspace(*p))
-            p++;
-        if (!*p)
-            return t;
+        while (g_ascii_isspace(*p)) p++;
+        if (!*p) return t;
         const char *name = p, *eq = p;
-        while (*eq && *eq != '=' && !g_ascii_isspace(*eq))
-            eq++;
-        if (*eq != '=' || eq == p)
-            break;
+        while (*eq && *eq != '=' && !g_ascii_isspace(*eq)) eq++;
+        if (*eq != '=' || eq == name) break;
         GString *v = g_string_new(NULL);
         gboolean quoted = FALSE;
         for (p = eq + 1; *p && (quoted || !g_ascii_isspace(*p)); p++) {
-            if (*p != '"')
-                g_string_append_c(v, *p);
-            else if (quoted && p[1] == '"')
-                g_string_append_c(v, *p++);
-            else
-                quoted = !quoted;
+            if (*p != '"') g_string_append_c(v, *p);
+            else if (quoted && p[1] == '"') g_string_append_c(v, *p++);
+            else quoted = !quoted;
         }
-        if (quoted) {
-            g_string_free(v, TRUE);
-            break;
-        }
+        if (quoted) { g_string_free(v, TRUE); break; }
         g_hash_table_replace(t, g_strndup(name, eq - name), g_string_free(v, FALSE));
     }
     g_hash_table_unref(t);
     return NULL;
 }
 
-/* The features installed after ADDLOCAL and REMOVE (a list or ALL) act on current (NULL for a new
+/* The features installed once ADDLOCAL and REMOVE (a list or ALL) act on current (NULL for a new
    install, where no ADDLOCAL means all); added and removed get the changes, in package order. */
 static int plan_features(GPtrArray *all, GPtrArray *current, GHashTable *props,
-                         GPtrArray **result, GPtrArray **added, GPtrArray **removed)
-{
+                         GPtrArray **result, GPtrArray **added, GPtrArray **removed) {
     const char *add = g_hash_table_lookup(props, "ADDLOCAL"), *rem = g_hash_table_lookup(props, "REMOVE");
     gboolean add_all = current ? add && !strcmp(add, "ALL") : !add || !strcmp(add, "ALL");
     gboolean rem_all = rem && !strcmp(rem, "ALL");
@@ -523,137 +411,98 @@ static int plan_features(GPtrArray *all, GPtrArray *current, GHashTable *props,
     for (guint i = 0; i < adds->len + rems->len; i++)
         if (!list_has(all, i < adds->len ? adds->pdata[i] : rems->pdata[i - adds->len]))
             rc = ERROR_UNKNOWN_FEATURE;
-    *result = g_ptr_array_new_with_free_func(g_free);
-    *added = g_ptr_array_new_with_free_func(g_free);
-    *removed = g_ptr_array_new_with_free_func(g_free);
-    for (guint i = 0; i < all->len && rc == ERROR_SUCCESS; i++) {
+    *result = list_parse(NULL), *added = list_parse(NULL), *removed = list_parse(NULL);
+    for (guint i = 0; i < all->len && !rc; i++) {
         const char *f = all->pdata[i];
         gboolean was = list_has(current, f);
         gboolean now = (was || add_all || list_has(adds, f)) && !rem_all && !list_has(rems, f);
-        if (now)
-            g_ptr_array_add(*result, g_strdup(f));
-        if (now != was)
-            g_ptr_array_add(now ? *added : *removed, g_strdup(f));
+        if (now) g_ptr_array_add(*result, g_strdup(f));
+        if (now != was) g_ptr_array_add(now ? *added : *removed, g_strdup(f));
     }
-    g_ptr_array_unref(adds);
-    g_ptr_array_unref(rems);
+    g_ptr_array_unref(adds); g_ptr_array_unref(rems);
     return rc;
 }
 
 /* ---- Recorded state ------------------------------------------------------------------------- */
 
-static const char *const product_keys[] = {
-    "ProductCode", "UpgradeCode", "ProductName", "Version", "Features", "AllFeatures",
-    "InstallLocation", "LocalPackage", "LastReinstallMode", NULL
-};
+static const char *const product_keys[] = { "ProductCode", "UpgradeCode", "ProductName", "Version",
+    "Features", "AllFeatures", "InstallLocation", "LocalPackage", "LastReinstallMode", NULL };
 
-static char *state_dir(void)
-{
+static char *state_file(const char *name, const char *suffix) {
     const char *d = g_getenv("MSI_STANDIN_STATE");
     char *dir = g_strdup(d && *d ? d : "/var/tmp/msi-standin");
     g_mkdir_with_parents(dir, 0755);
-    return dir;
-}
-
-static char *product_file(const char *code)
-{
-    char *dir = state_dir(), *file = g_strdup_printf("%s/%s.product", dir, code);
+    if (!name) return dir;
+    char *file = g_strdup_printf("%s/%s%s", dir, name, suffix);
     g_free(dir);
     return file;
 }
 
-static GHashTable *product_read(const char *file)
-{
-    char *text;
-    if (!g_file_get_contents(file, &text, NULL, NULL))
-        return NULL;
+static GHashTable *product_read(const char *file) {
+    char *text, **lines;
+    if (!g_file_get_contents(file, &text, NULL, NULL)) return NULL;
     GHashTable *p = g_hash_table_new_full(g_str_hash, g_str_equal, g_free, g_free);
-    char **lines = g_strsplit_set(text, "\r\n", -1);
-    for (char **l = lines; *l; l++) {
-        char *eq = strchr(*l, '=');
-        if (eq)
-            g_hash_table_replace(p, g_strndup(*l, eq - *l), g_strdup(eq + 1));
-    }
-    g_strfreev(lines);
-    g_free(text);
+    lines = g_strsplit_set(text, "\r\n", -1);
+    for (char **l = lines; *l; l++)
+        if (strchr(*l, '='))
+            g_hash_table_replace(p, g_strndup(*l, strchr(*l, '=') - *l), g_strdup(strchr(*l, '=') + 1));
+    g_strfreev(lines); g_free(text);
     return p;
 }
 
-/* The record of an installed product (code as norm_code gives it), or NULL. */
-static GHashTable *product_load(const char *code)
-{
-    char *file = product_file(code);
-    GHashTable *p = product_read(file);
-    g_free(file);
+/* The record of an installed product, or NULL (also for a code that is not a GUID). */
+static GHashTable *product_load(const char *product) {
+    char *code = norm_code(product), *file = code ? state_file(code, ".product") : NULL;
+    GHashTable *p = file ? product_read(file) : NULL;
+    g_free(code); g_free(file);
     return p;
 }
 
-static const char *pget(GHashTable *p, const char *key)
-{
-    const char *v = g_hash_table_lookup(p, key);
-    return v ? v : "";
+static const char *pget(GHashTable *p, const char *key) {
+    const char *v = g_hash_table_lookup(p, key); return v ? v : "";
 }
 
-static void pset(GHashTable *p, const char *key, const char *value)
-{
+static void pset(GHashTable *p, const char *key, const char *value) {
     g_hash_table_replace(p, g_strdup(key), g_strdup(value ? value : ""));
 }
 
-static int product_save(GHashTable *p)
-{
+static int product_save(GHashTable *p) {
     GString *s = g_string_new(NULL);
     for (const char *const *k = product_keys; *k; k++) {
-        const char *v = g_hash_table_lookup(p, *k);
-        if (!v)
-            continue;
-        g_string_append_printf(s, "%s=", *k);
-        for (; *v; v++)
-            g_string_append_c(s, *v == '\n' || *v == '\r' ? ' ' : *v);
-        g_string_append_c(s, '\n');
+        char *v = g_hash_table_lookup(p, *k) ? g_strdelimit(g_strdup(pget(p, *k)), "\r\n", ' ') : NULL;
+        if (v) g_string_append_printf(s, "%s=%s\n", *k, v);
+        g_free(v);
     }
-    char *file = product_file(pget(p, "ProductCode"));
+    char *file = state_file(pget(p, "ProductCode"), ".product");
     gboolean ok = g_file_set_contents(file, s->str, s->len, NULL);
-    g_free(file);
-    g_string_free(s, TRUE);
+    g_free(file); g_string_free(s, TRUE);
     return ok ? ERROR_SUCCESS : ERROR_INSTALL_FAILURE;
 }
 
-static int product_delete(const char *code)
-{
-    char *file = product_file(code);
+static int product_delete(const char *code) {
+    char *file = state_file(code, ".product");
     int rc = g_unlink(file) == 0 || errno == ENOENT ? ERROR_SUCCESS : ERROR_INSTALL_FAILURE;
     g_free(file);
     return rc;
 }
 
-static gint code_cmp(gconstpointer a, gconstpointer b)
-{
-    return strcmp(*(char *const *)a, *(char *const *)b);
-}
+static gint code_cmp(gconstpointer a, gconstpointer b) { return strcmp(*(char *const *)a, *(char *const *)b); }
 
 /* The product codes recorded under an upgrade code, sorted. */
-static GPtrArray *related_products(const char *upgrade)
-{
+static GPtrArray *related_products(const char *upgrade) {
     GPtrArray *codes = g_ptr_array_new_with_free_func(g_free);
-    char *dir = state_dir();
+    char *dir = state_file(NULL, NULL);
     GDir *d = g_dir_open(dir, 0, NULL);
     const char *name;
-    while (d && (name = g_dir_read_name(d))) {
-        if (!g_str_has_suffix(name, ".product"))
-            continue;
+    while (d && *upgrade && (name = g_dir_read_name(d))) {
         char *file = g_build_filename(dir, name, NULL);
-        GHashTable *p = product_read(file);
+        GHashTable *p = g_str_has_suffix(name, ".product") ? product_read(file) : NULL;
         char *code = p ? norm_code(pget(p, "ProductCode")) : NULL;
         if (code && !g_ascii_strcasecmp(pget(p, "UpgradeCode"), upgrade))
-            g_ptr_array_add(codes, code);
-        else
-            g_free(code);
-        if (p)
-            g_hash_table_unref(p);
-        g_free(file);
+            g_ptr_array_add(codes, g_steal_pointer(&code));
+        g_free(code); g_free(file); g_clear_pointer(&p, g_hash_table_unref);
     }
-    if (d)
-        g_dir_close(d);
+    if (d) g_dir_close(d);
     g_free(dir);
     g_ptr_array_sort(codes, code_cmp);
     return codes;
@@ -666,170 +515,130 @@ static char *log_path;
 static unsigned log_mode, log_attributes;
 static INSTALLUI_HANDLER_RECORD ui_handler;
 static unsigned ui_filter;
-static void *ui_context;
+static void *ui_context, *ui_window;
 static int ui_level = 1;
-static void *ui_window;
 static gint busy;
 
 typedef struct {
     const char *name;
     FILE *log;
-    unsigned log_mode;
-    gboolean flush;
+    unsigned log_mode, filter, flush;
     INSTALLUI_HANDLER_RECORD handler;
-    unsigned filter;
     void *context;
     unsigned long delay_ms;
-    char *outcome;
+    char *outcome;      /* a description of what a successful operation did, for the log */
 } Session;
 
-static void log_line(Session *s, const char *format, ...)
-{
+static void log_line(Session *s, const char *format, ...) {
     va_list ap;
-    if (!s->log)
-        return;
-    va_start(ap, format);
-    vfprintf(s->log, format, ap);
-    va_end(ap);
+    if (!s->log) return;
+    va_start(ap, format); vfprintf(s->log, format, ap); va_end(ap);
     fputc('\n', s->log);
-    if (s->flush)
-        fflush(s->log);
+    if (s->flush) fflush(s->log);
 }
 
-/* One operation at a time, as Windows Installer's execute mutex allows. */
-static int session_begin(Session *s, const char *name, const char *what, const char *target, const char *cmd)
-{
-    if (!g_atomic_int_compare_and_exchange(&busy, 0, 1))
-        return ERROR_INSTALL_ALREADY_RUNNING;
+/* One operation at a time, as with Windows Installer's execute mutex. */
+static int session_begin(Session *s, const char *name, const char *what, const char *target, const char *cmd) {
+    if (!g_atomic_int_compare_and_exchange(&busy, 0, 1)) return ERROR_INSTALL_ALREADY_RUNNING;
     memset(s, 0, sizeof *s);
     s->name = name;
     G_LOCK(config);
-    s->handler = ui_handler;
-    s->filter = ui_filter;
-    s->context = ui_context;
+    s->handler = ui_handler, s->filter = ui_filter, s->context = ui_context;
     s->log = log_path ? g_fopen(log_path, log_attributes & 1 ? "a" : "w") : NULL;
-    s->log_mode = log_mode;
-    s->flush = (log_attributes & 2) != 0;
+    s->log_mode = log_mode, s->flush = log_attributes & 2;
     gboolean failed = log_path && !s->log;
     G_UNLOCK(config);
-    if (failed) {
-        g_atomic_int_set(&busy, 0);
-        return ERROR_INSTALL_LOG_FAILURE;
-    }
+    if (failed) g_atomic_int_set(&busy, 0);
+    if (failed) return ERROR_INSTALL_LOG_FAILURE;
     const char *delay = g_getenv("MSI_STANDIN_DELAY_MS");
     s->delay_ms = delay ? strtoul(delay, NULL, 10) : 0;
     GDateTime *now = g_date_time_new_now_local();
     char *stamp = g_date_time_format(now, "%Y-%m-%d %H:%M:%S");
-    log_line(s, "=== %s %s: %s '%s', command line '%s' ===", stamp, name, what,
-             target ? target : "", cmd ? cmd : "");
-    g_free(stamp);
-    g_date_time_unref(now);
+    log_line(s, "=== %s %s: %s '%s', command line '%s' ===", stamp, name, what, target ? target : "",
+             cmd ? cmd : "");
+    g_free(stamp); g_date_time_unref(now);
     return ERROR_SUCCESS;
 }
 
-static const char *error_text(int rc)
-{
-    switch (rc) {
-    case ERROR_INVALID_PARAMETER:           return "invalid parameter";
-    case ERROR_INSTALL_USEREXIT:            return "cancelled by the user";
-    case ERROR_INSTALL_FAILURE:             return "the state could not be written";
-    case ERROR_UNKNOWN_PRODUCT:             return "the product is not installed";
-    case ERROR_UNKNOWN_FEATURE:             return "a feature of the command line is not in the package";
-    case ERROR_INSTALL_PACKAGE_OPEN_FAILED: return "the package could not be opened";
-    case ERROR_INSTALL_PACKAGE_INVALID:     return "the package lacks ProductCode or ProductVersion";
-    case ERROR_PRODUCT_VERSION:             return "another version of this product is already installed";
-    case ERROR_INVALID_COMMAND_LINE:        return "invalid command line";
-    }
-    return rc ? "failed" : "completed";
-}
-
-static int session_end(Session *s, int rc)
-{
-    log_line(s, "=== %s: %s; return code %d ===", s->name,
-             !rc && s->outcome ? s->outcome : error_text(rc), rc);
-    if (s->log)
-        fclose(s->log);
-    g_free(s->outcome);
-    g_atomic_int_set(&busy, 0);
+static int session_end(Session *s, int rc) {
+    const char *text = rc == ERROR_INVALID_PARAMETER ? "invalid parameter"
+        : rc == ERROR_INSTALL_USEREXIT ? "cancelled by the user"
+        : rc == ERROR_INSTALL_FAILURE ? "the state could not be written"
+        : rc == ERROR_UNKNOWN_PRODUCT ? "the product is not installed"
+        : rc == ERROR_UNKNOWN_FEATURE ? "a feature of the command line is not in the package"
+        : rc == ERROR_INSTALL_PACKAGE_OPEN_FAILED ? "the package could not be opened"
+        : rc == ERROR_INSTALL_PACKAGE_INVALID ? "the package lacks ProductCode or ProductVersion"
+        : rc == ERROR_PRODUCT_VERSION ? "another version of this product is already installed"
+        : rc == ERROR_INVALID_COMMAND_LINE ? "invalid command line" : rc ? "failed" : "completed";
+    log_line(s, "=== %s: %s; return code %d ===", s->name, !rc && s->outcome ? s->outcome : text, rc);
+    if (s->log) fclose(s->log);
+    g_free(s->outcome); g_atomic_int_set(&busy, 0);
     return rc;
 }
 
 /* Logs a message (text, or else the formatted record), hands it to the handler and closes the
    record; TRUE when the handler cancels. */
-static gboolean send(Session *s, unsigned type, MSIHANDLE record, const char *kind, const char *text)
-{
+static gboolean send(Session *s, unsigned type, MSIHANDLE record, const char *kind, const char *text) {
     if (s->log && (s->log_mode & MSG_BIT(type))) {
         g_rec_mutex_lock(&handle_lock);
-        char *formatted = text ? g_strdup(text) : record_format(handle_get(record, H_RECORD));
+        char *line = text ? g_strdup(text) : record_format(handle_get(record, H_RECORD));
         g_rec_mutex_unlock(&handle_lock);
-        log_line(s, *formatted ? "%s: %s" : "%s%s", kind, formatted);
-        g_free(formatted);
+        log_line(s, *line ? "%s: %s" : "%s%s", kind, line); g_free(line);
     }
     int answer = s->handler && (s->filter & MSG_BIT(type)) ? s->handler(s->context, type, record) : 0;
     MsiCloseHandle(record);
     return answer == IDCANCEL;
 }
 
-/* A standard action, with ActionData for each added ('a') or removed ('r') feature or replaced
-   product ('u', and the action is skipped when there is none). */
+/* A standard action, sending ActionData for each added ('a') or removed ('r') feature or replaced
+   product ('u'; the action is skipped when there is none). */
 typedef struct { const char *name, *text; char items; } Action;
 typedef struct { GPtrArray *added, *removed, *replaced; } Changes;
 
 #define COSTING {"CostInitialize", "Computing space requirements", 0}, \
     {"FileCost", "Computing space requirements", 0}, {"CostFinalize", "Computing space requirements", 0}, \
     {"InstallValidate", "Validating install", 0}
+#define INITIALIZE {"InstallInitialize", "", 0}, {"ProcessComponents", "Updating component registration", 0}
+#define REMOVING {"UnpublishFeatures", "Unpublishing Product Features", 0}, {"RemoveFiles", "Removing files", 'r'}
 #define PUBLISHING {"RegisterProduct", "Registering product", 0}, \
     {"PublishFeatures", "Publishing Product Features", 0}, {"PublishProduct", "Publishing product information", 0}
+#define FINALIZE {"InstallFinalize", "", 0}, {NULL, NULL, 0}
 static const Action install_actions[] = { COSTING, {"RemoveExistingProducts", "Removing applications", 'u'},
-    {"InstallInitialize", "", 0}, {"ProcessComponents", "Updating component registration", 0},
-    {"InstallFiles", "Copying new files", 'a'}, PUBLISHING, {"InstallFinalize", "", 0}, {NULL, NULL, 0} };
-static const Action maintain_actions[] = { COSTING, {"InstallInitialize", "", 0},
-    {"ProcessComponents", "Updating component registration", 0},
-    {"UnpublishFeatures", "Unpublishing Product Features", 0}, {"RemoveFiles", "Removing files", 'r'},
-    {"InstallFiles", "Copying new files", 'a'}, {"PublishFeatures", "Publishing Product Features", 0},
-    {"InstallFinalize", "", 0}, {NULL, NULL, 0} };
-static const Action remove_actions[] = { COSTING, {"InstallInitialize", "", 0},
-    {"ProcessComponents", "Updating component registration", 0},
-    {"UnpublishFeatures", "Unpublishing Product Features", 0}, {"RemoveFiles", "Removing files", 'r'},
-    {"InstallFinalize", "", 0}, {NULL, NULL, 0} };
-static const Action repair_actions[] = { COSTING, {"InstallInitialize", "", 0},
-    {"ProcessComponents", "Updating component registration", 0}, {"InstallFiles", "Copying new files", 'a'},
-    PUBLISHING, {"InstallFinalize", "", 0}, {NULL, NULL, 0} };
+    INITIALIZE, {"InstallFiles", "Copying new files", 'a'}, PUBLISHING, FINALIZE };
+static const Action maintain_actions[] = { COSTING, INITIALIZE, REMOVING, {"InstallFiles", "Copying new files", 'a'},
+    {"PublishFeatures", "Publishing Product Features", 0}, FINALIZE };
+static const Action remove_actions[] = { COSTING, INITIALIZE, REMOVING, FINALIZE };
+static const Action repair_actions[] = { COSTING, INITIALIZE, {"InstallFiles", "Copying new files", 'a'},
+    PUBLISHING, FINALIZE };
 
-static GPtrArray *action_items(const Action *a, const Changes *c)
-{
+static GPtrArray *action_items(const Action *a, const Changes *c) {
     return a->items == 'a' ? c->added : a->items == 'r' ? c->removed : a->items == 'u' ? c->replaced : NULL;
 }
 
-/* 1000 ticks an action, or a feature (product) when it has several; 0 when the action is skipped. */
-static int action_ticks(const Action *a, const Changes *c)
-{
+/* 1000 ticks an action, or an item when it has several; 0 when the action is skipped. */
+static int action_ticks(const Action *a, const Changes *c) {
     GPtrArray *items = action_items(a, c);
     guint n = items ? items->len : 0;
     return a->items == 'u' && !n ? 0 : 1000 * (int)MAX(n, 1);
 }
 
-/* The messages of a run of actions: INITIALIZE, a progress reset, each action with its ActionData
-   and progress, TERMINATE (also after a cancel). */
-static int run_actions(Session *s, const Action *actions, const Changes *c)
-{
+/* The messages of a run: INITIALIZE, a progress reset, each action with its ActionData and
+   progress, TERMINATE (also after a cancel, which stops the run at once). */
+static int run_actions(Session *s, const Action *actions, const Changes *c) {
     char number[16];
     int total = 0;
-    for (const Action *a = actions; a->name; a++)
-        total += action_ticks(a, c);
+    for (const Action *a = actions; a->name; a++) total += action_ticks(a, c);
     g_snprintf(number, sizeof number, "%d", total);
     char *text = g_strdup_printf("reset, %d ticks in total", total);
     gboolean cancel = send(s, MSG_INITIALIZE, 0, "Initialize", "") ||
-                      send(s, MSG_PROGRESS, record_new(NULL, 4, "0", number, "0", "0"), "Progress", text);
+        send(s, MSG_PROGRESS, record_new(NULL, 4, "0", number, "0", "0"), "Progress", text);
     g_free(text);
     for (const Action *a = actions; a->name && !cancel; a++) {
         int ticks = action_ticks(a, c);
         GPtrArray *items = action_items(a, c);
-        if (!ticks)
-            continue;
+        if (!ticks) continue;
         GDateTime *now = g_date_time_new_now_local();
-        char *tmpl = g_date_time_format(now, "Action %H:%M:%S: [1]. [2]");
-        g_date_time_unref(now);
+        char *tmpl = g_date_time_format(now, "Action %H:%M:%S: [1]. [2]"); g_date_time_unref(now);
         cancel = send(s, MSG_ACTIONSTART, record_new(tmpl, 3, a->name, a->text, ""), "ActionStart", NULL);
         g_free(tmpl);
         for (guint i = 0; items && i < items->len && !cancel; i++)
@@ -839,15 +648,13 @@ static int run_actions(Session *s, const Action *actions, const Changes *c)
         text = g_strdup_printf("%d ticks (%s)", ticks, a->name);
         cancel = cancel || send(s, MSG_PROGRESS, record_new(NULL, 2, "2", number), "Progress", text);
         g_free(text);
-        if (!cancel && s->delay_ms)
-            g_usleep(s->delay_ms * 1000);
+        if (!cancel && s->delay_ms) g_usleep(s->delay_ms * 1000);
     }
     cancel = send(s, MSG_TERMINATE, 0, "Terminate", "") || cancel;
     return cancel ? ERROR_INSTALL_USEREXIT : ERROR_SUCCESS;
 }
 
-static int uninstall(Session *s, GHashTable *p)
-{
+static int uninstall(Session *s, GHashTable *p) {
     Changes c = { NULL, list_parse(pget(p, "Features")), NULL };
     int rc = run_actions(s, remove_actions, &c);
     if (!rc && !(rc = product_delete(pget(p, "ProductCode"))))
@@ -857,11 +664,9 @@ static int uninstall(Session *s, GHashTable *p)
 }
 
 /* A maintenance run of an installed product: REMOVE=ALL, or no feature left, removes it. */
-static int maintain(Session *s, GHashTable *p, GPtrArray *all, GHashTable *props)
-{
+static int maintain(Session *s, GHashTable *p, GPtrArray *all, GHashTable *props) {
     const char *remove = g_hash_table_lookup(props, "REMOVE");
-    if (remove && !strcmp(remove, "ALL"))
-        return uninstall(s, p);
+    if (remove && !strcmp(remove, "ALL")) return uninstall(s, p);
     GPtrArray *current = list_parse(pget(p, "Features")), *result;
     Changes c = { NULL, NULL, NULL };
     int rc = plan_features(all, current, props, &result, &c.added, &c.removed);
@@ -874,88 +679,69 @@ static int maintain(Session *s, GHashTable *p, GPtrArray *all, GHashTable *props
             s->outcome = g_strdup_printf("product %s has features '%s'", pget(p, "ProductCode"), features);
         g_free(features);
     }
-    g_ptr_array_unref(current);
-    g_ptr_array_unref(result);
-    g_ptr_array_unref(c.added);
-    g_ptr_array_unref(c.removed);
+    g_ptr_array_unref(current); g_ptr_array_unref(result);
+    g_ptr_array_unref(c.added); g_ptr_array_unref(c.removed);
     return rc;
 }
 
-static int install(Session *s, const char *path, const char *cmd)
-{
-    Package pkg = { NULL, NULL, NULL, NULL, NULL };
+/* The record of a new install, replacing those of older versions. */
+static int record_install(Session *s, Package *pkg, Changes *c, GPtrArray *result, GHashTable *props) {
+    GHashTable *p = g_hash_table_new_full(g_str_hash, g_str_equal, g_free, g_free);
+    const char *location = g_hash_table_lookup(props, "INSTALLDIR");
+    char *features = list_join(result), *all = list_join(pkg->features);
+    char *package = g_canonicalize_filename(pkg->path, NULL);
+    const char *values[] = { pkg->code, pkg->upgrade, pkg->name, pkg->version, features, all,
+        location ? location : g_hash_table_lookup(props, "INSTALLLOCATION"), package };
+    for (size_t i = 0; i < G_N_ELEMENTS(values); i++) pset(p, product_keys[i], values[i]);
+    int rc = product_save(p);
+    for (guint i = 0; i < c->replaced->len && !rc; i++) rc = product_delete(c->replaced->pdata[i]);
+    if (!rc)
+        s->outcome = g_strdup_printf("product %s %s installed with features '%s'%s", pkg->code, pkg->version,
+                                     features, c->replaced->len ? ", replacing older versions" : "");
+    g_free(features); g_free(all); g_free(package);
+    g_hash_table_unref(p);
+    return rc;
+}
+
+static int install(Session *s, const char *path, const char *cmd) {
+    Package pkg = { path, NULL, NULL, NULL, NULL, NULL };
     Changes c = { NULL, NULL, NULL };
     GPtrArray *result = NULL;
     GHashTable *existing = NULL, *props = parse_cmdline(cmd);
-    int rc = props ? package_read(path, &pkg) : ERROR_INVALID_COMMAND_LINE;
-    if (!rc && (existing = product_load(pkg.code)))
+    int rc = props ? package_read(&pkg) : ERROR_INVALID_COMMAND_LINE;
+    if (!rc && (existing = product_load(pkg.code)))     /* maintenance, of the same version only */
         rc = strcmp(pget(existing, "Version"), pkg.version) ? ERROR_PRODUCT_VERSION
                                                             : maintain(s, existing, pkg.features, props);
-    if (rc || existing)
-        goto done;
-    /* A new install: other products of the upgrade code are replaced when older. */
-    c.replaced = *pkg.upgrade ? related_products(pkg.upgrade) : g_ptr_array_new_with_free_func(g_free);
+    if (rc || existing) goto done;
+    c.replaced = related_products(pkg.upgrade);         /* older ones are replaced, others refuse */
     for (guint i = 0; i < c.replaced->len && !rc; i++) {
         GHashTable *other = product_load(c.replaced->pdata[i]);
-        if (other && version_cmp(pget(other, "Version"), pkg.version) >= 0)
-            rc = ERROR_PRODUCT_VERSION;
-        if (other)
-            g_hash_table_unref(other);
+        if (other && version_cmp(pget(other, "Version"), pkg.version) >= 0) rc = ERROR_PRODUCT_VERSION;
+        g_clear_pointer(&other, g_hash_table_unref);
     }
-    if (rc || (rc = plan_features(pkg.features, NULL, props, &result, &c.added, &c.removed)))
-        goto done;
-    if (!result->len && pkg.features->len) {
+    if (rc || (rc = plan_features(pkg.features, NULL, props, &result, &c.added, &c.removed))) goto done;
+    if (!result->len && pkg.features->len)
         s->outcome = g_strdup("nothing installed: no feature selected");
-        goto done;
-    }
-    if ((rc = run_actions(s, install_actions, &c)))
-        goto done;
-    GHashTable *p = g_hash_table_new_full(g_str_hash, g_str_equal, g_free, g_free);
-    const char *location = g_hash_table_lookup(props, "INSTALLDIR");
-    char *features = list_join(result), *all = list_join(pkg.features), *package = g_canonicalize_filename(path, NULL);
-    pset(p, "ProductCode", pkg.code);
-    pset(p, "UpgradeCode", pkg.upgrade);
-    pset(p, "ProductName", pkg.name);
-    pset(p, "Version", pkg.version);
-    pset(p, "Features", features);
-    pset(p, "AllFeatures", all);
-    pset(p, "InstallLocation", location ? location : g_hash_table_lookup(props, "INSTALLLOCATION"));
-    pset(p, "LocalPackage", package);
-    rc = product_save(p);
-    for (guint i = 0; i < c.replaced->len && !rc; i++)
-        rc = product_delete(c.replaced->pdata[i]);
-    if (!rc)
-        s->outcome = g_strdup_printf("product %s %s installed with features '%s'%s", pkg.code, pkg.version,
-                                     features, c.replaced->len ? ", replacing older versions" : "");
-    g_free(features);
-    g_free(all);
-    g_free(package);
-    g_hash_table_unref(p);
+    else if (!(rc = run_actions(s, install_actions, &c)))
+        rc = record_install(s, &pkg, &c, result, props);
 done:
     package_free(&pkg);
-    list_free(result);
-    list_free(c.added);
-    list_free(c.removed);
-    list_free(c.replaced);
-    if (existing)
-        g_hash_table_unref(existing);
-    if (props)
-        g_hash_table_unref(props);
+    g_clear_pointer(&result, g_ptr_array_unref); g_clear_pointer(&c.replaced, g_ptr_array_unref);
+    g_clear_pointer(&c.added, g_ptr_array_unref); g_clear_pointer(&c.removed, g_ptr_array_unref);
+    g_clear_pointer(&existing, g_hash_table_unref); g_clear_pointer(&props, g_hash_table_unref);
     return rc;
 }
 
-int MsiInstallProduct(const char *packagePath, const char *commandLine)
-{
+int MsiInstallProduct(const char *packagePath, const char *commandLine) {
     Session s;
     int rc = session_begin(&s, "MsiInstallProduct", "package", packagePath, commandLine);
     return rc ? rc : session_end(&s, install(&s, packagePath, commandLine));
 }
 
-static int configure(Session *s, const char *product, int installState, const char *cmd)
-{
-    char *code = norm_code(product);
-    GHashTable *p = code ? product_load(code) : NULL, *props = p ? parse_cmdline(cmd) : NULL;
-    int rc = !code ? ERROR_INVALID_PARAMETER : !p ? ERROR_UNKNOWN_PRODUCT : !props ? ERROR_INVALID_COMMAND_LINE : 0;
+static int configure(Session *s, const char *product, int installState, const char *cmd) {
+    GHashTable *p = product_load(product), *props = p ? parse_cmdline(cmd) : NULL;
+    int rc = !is_guid(product) ? ERROR_INVALID_PARAMETER : !p ? ERROR_UNKNOWN_PRODUCT
+        : !props ? ERROR_INVALID_COMMAND_LINE : ERROR_SUCCESS;
     if (!rc && installState == INSTALLSTATE_ABSENT) {
         rc = uninstall(s, p);
     } else if (!rc) {
@@ -965,44 +751,33 @@ static int configure(Session *s, const char *product, int installState, const ch
         rc = maintain(s, p, all, props);
         g_ptr_array_unref(all);
     }
-    g_free(code);
-    if (p)
-        g_hash_table_unref(p);
-    if (props)
-        g_hash_table_unref(props);
+    g_clear_pointer(&p, g_hash_table_unref); g_clear_pointer(&props, g_hash_table_unref);
     return rc;
 }
 
-int MsiConfigureProductEx(const char *product, int installLevel, int installState, const char *commandLine)
-{
+int MsiConfigureProductEx(const char *product, int installLevel, int installState, const char *commandLine) {
     Session s;
-    (void)installLevel;     /* features are chosen by ADDLOCAL and REMOVE only */
+    (void)installLevel;             /* features are chosen by ADDLOCAL and REMOVE only */
     int rc = session_begin(&s, "MsiConfigureProductEx", "product", product, commandLine);
     return rc ? rc : session_end(&s, configure(&s, product, installState, commandLine));
 }
 
-static int repair(Session *s, const char *product, unsigned mode)
-{
-    char *code = norm_code(product);
-    GHashTable *p = code ? product_load(code) : NULL;
-    int rc = !code ? ERROR_INVALID_PARAMETER : !p ? ERROR_UNKNOWN_PRODUCT : 0;
+static int repair(Session *s, const char *product, unsigned mode) {
+    GHashTable *p = product_load(product);
+    int rc = !is_guid(product) ? ERROR_INVALID_PARAMETER : !p ? ERROR_UNKNOWN_PRODUCT : ERROR_SUCCESS;
     Changes c = { p ? list_parse(pget(p, "Features")) : NULL, NULL, NULL };
     if (!rc && !(rc = run_actions(s, repair_actions, &c))) {
         char *text = g_strdup_printf("%u", mode);
         pset(p, "LastReinstallMode", text);
         if (!(rc = product_save(p)))
-            s->outcome = g_strdup_printf("product %s repaired, reinstall mode %s", code, text);
+            s->outcome = g_strdup_printf("product %s repaired, mode %s", pget(p, "ProductCode"), text);
         g_free(text);
     }
-    list_free(c.added);
-    g_free(code);
-    if (p)
-        g_hash_table_unref(p);
+    g_clear_pointer(&c.added, g_ptr_array_unref); g_clear_pointer(&p, g_hash_table_unref);
     return rc;
 }
 
-int MsiReinstallProduct(const char *product, unsigned reinstallMode)
-{
+int MsiReinstallProduct(const char *product, unsigned reinstallMode) {
     Session s;
     char mode[32];
     g_snprintf(mode, sizeof mode, "reinstall mode %u", reinstallMode);
@@ -1012,126 +787,89 @@ int MsiReinstallProduct(const char *product, unsigned reinstallMode)
 
 /* ---- Queries -------------------------------------------------------------------------------- */
 
-static GHashTable *find_product(const char *product)
-{
-    char *code = norm_code(product);
-    GHashTable *p = code ? product_load(code) : NULL;
-    g_free(code);
-    return p;
-}
-
-int MsiQueryProductState(const char *product)
-{
-    GHashTable *p = find_product(product);
-    if (p)
-        g_hash_table_unref(p);
-    return !is_guid(product) ? -2 : p ? 5 : -1;
-}
-
-int MsiQueryFeatureState(const char *product, const char *feature)
-{
-    GHashTable *p = feature ? find_product(product) : NULL;
-    if (!p)
-        return !feature || !is_guid(product) ? -2 : -1;
-    GPtrArray *installed = list_parse(pget(p, "Features")), *all = list_parse(pget(p, "AllFeatures"));
-    int state = list_has(installed, feature) ? 3 : list_has(all, feature) ? 2 : -1;
-    g_ptr_array_unref(installed);
-    g_ptr_array_unref(all);
-    g_hash_table_unref(p);
+int MsiQueryProductState(const char *product) {
+    GHashTable *p = product_load(product);
+    int state = !is_guid(product) ? -2 : p ? 5 : -1;
+    g_clear_pointer(&p, g_hash_table_unref);
     return state;
 }
 
-int MsiGetProductInfo(const char *product, const char *property, char *buf, int *len)
-{
+int MsiQueryFeatureState(const char *product, const char *feature) {
+    GHashTable *p = feature ? product_load(product) : NULL;
+    if (!p) return !feature || !is_guid(product) ? -2 : -1;
+    GPtrArray *installed = list_parse(pget(p, "Features")), *all = list_parse(pget(p, "AllFeatures"));
+    int state = list_has(installed, feature) ? 3 : list_has(all, feature) ? 2 : -1;
+    g_ptr_array_unref(installed); g_ptr_array_unref(all); g_hash_table_unref(p);
+    return state;
+}
+
+int MsiGetProductInfo(const char *product, const char *property, char *buf, int *len) {
     static const char *const names[][2] = { { "VersionString", "Version" }, { "ProductName", "ProductName" },
         { "InstallLocation", "InstallLocation" }, { "LocalPackage", "LocalPackage" } };
-    if (!is_guid(product) || !property)
-        return ERROR_INVALID_PARAMETER;
-    GHashTable *p = find_product(product);
-    if (!p)
-        return ERROR_UNKNOWN_PRODUCT;
-    int rc = ERROR_UNKNOWN_PROPERTY;
-    for (size_t i = 0; i < G_N_ELEMENTS(names); i++)
-        if (!strcmp(property, names[i][0]))
-            rc = copy_out(pget(p, names[i][1]), buf, len);
-    g_hash_table_unref(p);
+    if (!is_guid(product) || !property) return ERROR_INVALID_PARAMETER;
+    GHashTable *p = product_load(product);
+    int rc = p ? ERROR_UNKNOWN_PROPERTY : ERROR_UNKNOWN_PRODUCT;
+    for (size_t i = 0; p && i < G_N_ELEMENTS(names); i++)
+        if (!strcmp(property, names[i][0])) rc = copy_out(pget(p, names[i][1]), buf, len);
+    g_clear_pointer(&p, g_hash_table_unref);
     return rc;
 }
 
-int MsiEnumRelatedProducts(const char *upgradeCode, int reserved, int index, char *productBuf)
-{
+int MsiEnumRelatedProducts(const char *upgradeCode, int reserved, int index, char *productBuf) {
     char *upgrade = norm_code(upgradeCode);
-    if (!upgrade || reserved || index < 0 || !productBuf) {
-        g_free(upgrade);
-        return ERROR_INVALID_PARAMETER;
-    }
-    GPtrArray *codes = related_products(upgrade);
-    int rc = (guint)index < codes->len ? ERROR_SUCCESS : ERROR_NO_MORE_ITEMS;
-    if (!rc)
-        g_strlcpy(productBuf, codes->pdata[index], 39);
-    g_ptr_array_unref(codes);
-    g_free(upgrade);
+    GPtrArray *codes = upgrade && !reserved && index >= 0 && productBuf ? related_products(upgrade) : NULL;
+    int rc = !codes ? ERROR_INVALID_PARAMETER : (guint)index < codes->len ? ERROR_SUCCESS : ERROR_NO_MORE_ITEMS;
+    if (!rc) g_strlcpy(productBuf, codes->pdata[index], 39);
+    g_clear_pointer(&codes, g_ptr_array_unref); g_free(upgrade);
     return rc;
 }
 
 /* ---- User interface and logging ------------------------------------------------------------- */
 
-int MsiEnableLog(unsigned logMode, const char *logFile, unsigned logAttributes)
-{
+int MsiEnableLog(unsigned logMode, const char *logFile, unsigned logAttributes) {
     G_LOCK(config);
     g_free(log_path);
     log_path = logMode && logFile && *logFile ? g_strdup(logFile) : NULL;
-    log_mode = logMode;
-    log_attributes = logAttributes;
+    log_mode = logMode, log_attributes = logAttributes;
     G_UNLOCK(config);
     return ERROR_SUCCESS;
 }
 
-int MsiSetInternalUI(int uiLevel, void **window)
-{
+int MsiSetInternalUI(int uiLevel, void **window) {
     G_LOCK(config);
     int previous = ui_level;
-    if (uiLevel != 0)
-        ui_level = uiLevel;
+    if (uiLevel != 0) ui_level = uiLevel;
     if (window) {
         void *owner = *window;
-        *window = ui_window;
-        ui_window = owner;
+        *window = ui_window, ui_window = owner;
     }
     G_UNLOCK(config);
     return previous;
 }
 
 int MsiSetExternalUIRecord(INSTALLUI_HANDLER_RECORD handler, unsigned filter, void *context,
-                           INSTALLUI_HANDLER_RECORD *previous)
-{
+                           INSTALLUI_HANDLER_RECORD *previous) {
     G_LOCK(config);
-    if (previous)
-        *previous = ui_handler;
-    ui_handler = handler;
-    ui_filter = filter;
-    ui_context = context;
+    if (previous) *previous = ui_handler;
+    ui_handler = handler, ui_filter = filter, ui_context = context;
     G_UNLOCK(config);
     return ERROR_SUCCESS;
 }
 
 /* ---- kernel32 and user32 -------------------------------------------------------------------- */
 
-int MoveFileEx(const char *existing, const char *newName, unsigned flags)
-{
-    if (!existing)
-        return 0;
-    if (flags & MOVEFILE_DELAY_UNTIL_REBOOT) {
-        char *dir = state_dir(), *file = g_build_filename(dir, "PendingFileRenameOperations", NULL);
+int MoveFileEx(const char *existing, const char *newName, unsigned flags) {
+    if (!existing) return 0;
+    if (flags & MOVEFILE_DELAY_UNTIL_REBOOT) {      /* recorded, as Windows does in the registry */
+        char *file = state_file("PendingFileRenameOperations", "");
         FILE *f = g_fopen(file, "a");
         gboolean ok = f && fprintf(f, "%s\t%s\n", existing, newName ? newName : "") > 0;
         ok = f && !fclose(f) && ok;
+        g_free(file);
         if (ok && newName && *newName)
             fprintf(stderr, "MoveFileEx: '%s' is scheduled for a move to '%s' at the next restart.\n", existing, newName);
         else if (ok)
             fprintf(stderr, "MoveFileEx: '%s' is scheduled for deletion at the next restart.\n", existing);
-        g_free(file);
-        g_free(dir);
         return ok;
     }
     if (!newName || !*newName || (!(flags & MOVEFILE_REPLACE_EXISTING) && g_file_test(newName, G_FILE_TEST_EXISTS)))
@@ -1139,7 +877,4 @@ int MoveFileEx(const char *existing, const char *newName, unsigned flags)
     return rename(existing, newName) == 0;
 }
 
-void *GetDesktopWindow(void)
-{
-    return NULL;
-}
+void *GetDesktopWindow(void) { return NULL; }
