@@ -36,6 +36,7 @@ namespace Garletor.Tools.Chainer.Tests
             {
                 Program.Logger = new LogCoordinator(new Common.PathString(Path.Combine(Path.GetTempPath(), "chainer-test-logs")), "Tests", Level.All);
             }
+            Program.Interface.Level = Customisation.UserInterfaceLevel.None;
         }
 
         public void Dispose()
@@ -62,6 +63,27 @@ namespace Garletor.Tools.Chainer.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             return path;
+        }
+
+        /// <summary>
+        /// A suite file's text with the given parts; a part left out is empty (and registration,
+        /// which is optional, absent).
+        /// </summary>
+        public static string SuiteXml(string packages = "", string onInstall = "", string onRemove = "", string onRepair = "",
+            string dataStore = "", string registration = "", string suiteVersion = "1.0.0", string suiteID = "TestSuite", string ui = "")
+        {
+            return $@"<Suite xmlns='http://www.garletor.com/chainer/Suite.xsd' SchemaVersion='1.8' SuiteVersion='{suiteVersion}' SuiteID='{suiteID}'>
+  {registration}<DataStore>{dataStore}</DataStore><Interface>{ui}</Interface><Packages>{packages}</Packages>
+  <OnInstall>{onInstall}</OnInstall><OnRemove>{onRemove}</OnRemove><OnRepair>{onRepair}</OnRepair></Suite>";
+        }
+
+        /// <summary>Loads a suite file written into the folder, as the program does.</summary>
+        internal Suite LoadSuite(string xml, string name = "Suite.xml")
+        {
+            Common.PathString path = new Common.PathString(Write(name, xml));
+            Common.FileSpy.SuiteFolder = path.Parent();
+            Customisation.ChainerServices.Packages.Clear();
+            return new Suite(path);
         }
 
         /// <summary>Builds an installer package from a WiX source in Data with wixl.</summary>
