@@ -6,30 +6,34 @@ using Garletor.Tools.Common;
 namespace Garletor.Tools.Chainer.ChainerSteps
 {
     /// <summary>
-    /// Represents a step where an installer package is installd.
+    /// Represents a step where one operation of an installer package runs, as RepairStep does
+    /// for a repair.
     /// </summary>
-    internal class InstallStep : StepBase
+    internal abstract class PackageStep : StepBase
     {
-        private readonly InstallerPackage package;
+        protected readonly InstallerPackage package;
 
-        private const string DESCRIPTION = "Installing {0}";
+        private readonly string description;
 
-        internal InstallStep(InstallerPackage packageToRun)
+        protected PackageStep(InstallerPackage packageToRun, string description)
         {
-            Trace.WriteLine("InstallStep.InstallStep");
             this.package = packageToRun ?? throw new ArgumentNullException(nameof(packageToRun));
+            this.description = description;
         }
 
         public override string Description
         {
             get => string.IsNullOrWhiteSpace(this.stepDescription) ?
-                string.Format(DESCRIPTION, this.package.Name) :
+                string.Format(this.description, this.package.Name) :
                 this.stepDescription;
         }
 
+        /// <summary>The package's operation.</summary>
+        protected abstract void Perform();
+
         internal override void Launch(WorkflowBase workflow, WorkflowDirection previousDirection)
         {
-            Trace.WriteLine("In InstallStep.Launch");
+            Trace.WriteLine($"In {this.GetType().Name}.Launch");
             TaskResult packageResult = TaskResult.Success;
             if (previousDirection == WorkflowDirection.Forward)
             {
@@ -38,7 +42,7 @@ namespace Garletor.Tools.Chainer.ChainerSteps
                     try
                     {
                         this.package.UI.Initialise(workflow, workflow.Framework);
-                        this.package.Install();
+                        this.Perform();
                     }
                     finally
                     {
@@ -48,12 +52,12 @@ namespace Garletor.Tools.Chainer.ChainerSteps
                 }
                 else
                 {
-                    Trace.WriteLine($"Not installing package {this.package.Name}. Condition is false");
+                    Trace.WriteLine($"Not running package {this.package.Name}. Condition is false");
                     packageResult = TaskResult.Skip;
                 }
             }
             this.OnStepEnding(new StepEndingEventArgs(previousDirection, packageResult));
-            Trace.WriteLine("Out InstallStep.Launch");
+            Trace.WriteLine($"Out {this.GetType().Name}.Launch");
         }
 
         public override string ToString()
@@ -64,5 +68,25 @@ namespace Garletor.Tools.Chainer.ChainerSteps
             sb.AppendLine($"Package: {this.package.ToString()}");
             return sb.ToString().Trim();
         }
+    }
+
+    /// <summary>Represents a step where an installer package is installed.</summary>
+    internal class InstallStep : PackageStep
+    {
+        internal InstallStep(InstallerPackage packageToRun) : base(packageToRun, "Installing {0}")
+        {
+        }
+
+        protected override void Perform() => this.package.Install();
+    }
+
+    /// <summary>Represents a step where an installer package is removed.</summary>
+    internal class RemoveStep : PackageStep
+    {
+        internal RemoveStep(InstallerPackage packageToRun) : base(packageToRun, "Removing {0}")
+        {
+        }
+
+        protected override void Perform() => this.package.Remove();
     }
 }
