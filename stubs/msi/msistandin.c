@@ -742,7 +742,9 @@ static int configure(Session *s, const char *product, int installState, const ch
     GHashTable *p = product_load(product), *props = p ? parse_cmdline(cmd) : NULL;
     int rc = !is_guid(product) ? ERROR_INVALID_PARAMETER : !p ? ERROR_UNKNOWN_PRODUCT
         : !props ? ERROR_INVALID_COMMAND_LINE : ERROR_SUCCESS;
-    if (!rc && installState == INSTALLSTATE_ABSENT) {
+    const char *remove = props ? g_hash_table_lookup(props, "REMOVE") : NULL;
+    /* The absent state removes the product, unless the command line's REMOVE lists features. */
+    if (!rc && installState == INSTALLSTATE_ABSENT && (!remove || !strcmp(remove, "ALL"))) {
         rc = uninstall(s, p);
     } else if (!rc) {
         if (installState == INSTALLSTATE_LOCAL && !g_hash_table_lookup(props, "ADDLOCAL"))

@@ -1,0 +1,176 @@
+using System.IO;
+using System.Xml;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Garletor.Tools.Chainer.Tests
+{
+    /// <summary>
+    /// Each job as its users run it: Chainer.exe as a process on a suite file, judged by its exit
+    /// code and what it leaves behind.
+    /// </summary>
+    public class ProcessTests
+    {
+        private const string UninstallKey = ARPSettings.UNINSTALL_KEY_PATH + @"\TestSuite";
+        private const string ProductPackageId = "7d3c55a0-1e2b-4c4d-8e6f-0a1b2c3d4e50";
+        private const string Registration = "<SystemRegistration Name='Test Suite' Publisher='Garletor' Contact='Support' HelpTelephone='555-0100' " +
+            "HelpLink='http://example.com/help' AboutLink='http://example.com/' Language='1033' />";
+
+        [Fact]
+        public void SuiteIsInstalledRepairedAndRemoved()
+        {
+            using (var machine = new Machine())
+            {
+                string msi = machine.BuildPackage("Product.wxs");
+                string notes = Path.Combine(machine.Folder, "notes.txt");
+                string suite = machine.Write("Suite.xml", Machine.SuiteXml(
+                    packages: $@"<MSIPackage Name='Product' Track='true'><File>{Path.GetFileName(msi)}</File></MSIPackage>
+  <ExecutablePackage Name='Notes'><File>/bin/sh</File><InstalledCheck>System.IO.File.Exists(@""{notes}"")</InstalledCheck>
+    <Installation><Command>/bin/sh -c ""echo installed &gt; '{notes}' &amp;&amp; echo done""</Command>
+      <SuccessCheck>Result.ExitCode == 0 &amp;&amp; Result.Output.Contains(""done"")</SuccessCheck></Installation>
+    <Removal><Command>/bin/rm ""{notes}""</Command></Removal></ExecutablePackage>",
+                    onInstall: "<SystemAlteration><InstallPackage Package='Product' /><InstallPackage Package='Notes' /></SystemAlteration>",
+                    onRemove: "<SystemAlteration><RemovePackage Package='Notes' /><RemovePackage Package='Product' /></SystemAlteration>",
+                    onRepair: "<SystemAlteration><RepairPackage Package='Product' /><RepairPackage Package='Notes' /></SystemAlteration>",
+                    registration: Registration));
+
+                Run(machine, 0, $"-task install -suite \"{suite}\" -loglevel info");
+                string product = Assert.Single(Products(machine));
+                Assert.Contains("UpgradeCode={" + ProductPackageId.ToUpper() + "}", File.ReadAllText(product));
+                Assert.Equal("installed", File.ReadAllText(notes).Trim());
+                Assert.NotNull(Tracking().SelectSingleNode($"//Suite[@Id='TestSuite' and @Version='1.0.0']/Package[@Id='{ProductPackageId}']"));
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(UninstallKey))
+                {
+                    Assert.Equal("Test Suite", key?.GetValue("DisplayName"));
+                    Assert.Equal("1.0.0", key.GetValue("DisplayVersion"));
+                }
+                Assert.Contains("Setup has completed successfully.", Log(machine));
+
+                Run(machine, 0, $"-task repair -suite \"{suite}\"");
+                Assert.Contains("LastReinstallMode=900", File.ReadAllText(product));
+
+                Run(machine, 0, $"-task remove -suite \"{suite}\"");
+                Assert.Empty(Products(machine));
+                Assert.False(File.Exists(notes));
+                Assert.Null(Tracking().SelectSingleNode("//Suite[@Id='TestSuite']"));
+                Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKey));
+            }
+        }
+
+        [Fact]
+        public void DowngradeIsRefusedAndChangesNothing()
+        {
+            using (var machine = new Machine())
+            {
+                string newer = machine.Write("Newer.xml", Machine.SuiteXml(registration: Registration, suiteVersion: "2.0.0"));
+                string older = machine.Write("Older.xml", Machine.SuiteXml(registration: Registration));
+                Run(machine, 0, $"-task install -suite \"{newer}\"");
+
+                Run(machine, 4, $"-task install -suite \"{older}\"");
+                Assert.NotNull(Tracking().SelectSingleNode("//Suite[@Id='TestSuite' and @Version='2.0.0']"));
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(UninstallKey))
+                {
+                    Assert.Equal("2.0.0", key?.GetValue("DisplayVersion"));
+                }
+                Assert.Contains("higher version of this product already installed", Log(machine, "Older"));
+            }
+        }
+
+        [Fact]
+        public void PublicPropertyOverridesDataStoreDefault()
+        {
+            using (var machine = new Machine())
+            {
+                string suite = machine.Write("Suite.xml", ColourSuite(machine));
+                Run(machine, 0, $"-task install -suite \"{suite}\" Colour=blue");
+                Assert.Equal("blue", File.ReadAllText(Path.Combine(machine.Folder, "colour.txt")).Trim());
+            }
+        }
+
+        [Fact]
+        public void OptionsFileGivesTaskSuiteAndProperty()
+        {
+            using (var machine = new Machine())
+            {
+                string suite = machine.Write("Suite.xml", ColourSuite(machine));
+                string options = machine.Write("options.txt", $"-task install -suite=\"{suite}\" Colour=green");
+                Run(machine, 0, $"-options \"{options}\"");
+                Assert.Equal("green", File.ReadAllText(Path.Combine(machine.Folder, "colour.txt")).Trim());
+            }
+        }
+
+        [Fact]
+        public void FailingExecutableFailsTheTaskAndLogsItsCommand()
+        {
+            using (var machine = new Machine())
+            {
+                string suite = machine.Write("Suite.xml", Machine.SuiteXml(
+                    packages: "<ExecutablePackage Name='Broken'><File>/bin/sh</File><Installation><Command>/bin/sh -c \"echo broken; exit 3\"</Command></Installation></ExecutablePackage>",
+                    onInstall: "<SystemAlteration><InstallPackage Package='Broken' /></SystemAlteration>"));
+                Run(machine, 4, $"-task install -suite \"{suite}\"");
+                string log = Assert.Single(Directory.GetFiles(Path.Combine(machine.Folder, "logs"), "Install-Broken-*.log"));
+                string text = File.ReadAllText(log);
+                Assert.StartsWith("Command failed.", text);
+                Assert.Contains("broken", text);
+                Assert.Contains("Package 'Broken' could not be installed.", Log(machine));
+            }
+        }
+
+        [Fact]
+        public void TerminateEndsTheTaskWithItsReason()
+        {
+            using (var machine = new Machine())
+            {
+                string after = Path.Combine(machine.Folder, "after.txt");
+                string suite = machine.Write("Suite.xml", Machine.SuiteXml(
+                    packages: $"<ExecutablePackage Name='After'><File>/bin/sh</File><Installation><Command>/bin/sh -c \"echo &gt; '{after}'\"</Command></Installation></ExecutablePackage>",
+                    onInstall: "<SystemAlteration><Terminate Reason='Not on this machine.' /><InstallPackage Package='After' /></SystemAlteration>"));
+                Run(machine, 4, $"-task install -suite \"{suite}\"");
+                Assert.False(File.Exists(after));
+                Assert.Contains("Not on this machine.", Log(machine));
+            }
+        }
+
+        [Fact]
+        public void RemoveOrRepairWithoutFullInterfaceIsRefused()
+        {
+            using (var machine = new Machine())
+            {
+                string suite = machine.Write("Suite.xml", Machine.SuiteXml(registration: Registration));
+                Run(machine, 1, $"-task removeorrepair -suite \"{suite}\"");
+                Assert.Contains("RemoveOrRepair was specified with no User Interface", Log(machine));
+                Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKey));
+            }
+        }
+
+        private static string ColourSuite(Machine machine)
+        {
+            return Machine.SuiteXml(
+                dataStore: "<Set Name='Colour'>\"red\"</Set>",
+                packages: $"<ExecutablePackage Name='Paint'><File>/bin/sh</File><Installation><Command>/bin/sh -c \"echo [C] &gt; '{Path.Combine(machine.Folder, "colour.txt")}'\"<DataRef Name='C' Item='Colour' /></Command></Installation></ExecutablePackage>",
+                onInstall: "<SystemAlteration><InstallPackage Package='Paint' /></SystemAlteration>");
+        }
+
+        private static void Run(Machine machine, int exitCode, string arguments)
+        {
+            Machine.RunChainer(exitCode, $"{arguments} -uilevel none -logdir \"{Path.Combine(machine.Folder, "logs")}\"");
+        }
+
+        private static string[] Products(Machine machine)
+        {
+            return Directory.GetFiles(Path.Combine(machine.Folder, "msi"), "*.product");
+        }
+
+        private static string Log(Machine machine, string suite = "Suite")
+        {
+            return File.ReadAllText(Path.Combine(machine.Folder, "logs", suite + ".log"));
+        }
+
+        private static XmlDocument Tracking()
+        {
+            var document = new XmlDocument();
+            document.Load(Machine.TrackingFile);
+            return document;
+        }
+    }
+}
