@@ -1,4 +1,4 @@
-// Stand-in for System.Management (WMI), whose Mono build only throws NotImplementedException.
+// Stand-in for System.Management (WMI), whose Mono build can't create a ManagementClass.
 // It is not that library: it knows just the Win32_OperatingSystem class and its Win32Shutdown
 // method, as the Chainer's restart uses them, and it shuts nothing down - the request is written
 // to standard error and answered as a success.
