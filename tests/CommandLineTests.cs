@@ -8,7 +8,7 @@ namespace Garletor.Tools.Chainer.Tests
         [Fact]
         public void HelpIsShownAndExitsCleanly()
         {
-            Machine.RunChainer(0, "-help -uilevel none", "Chainer");
+            Machine.RunChainer(0, "-help -uilevel none", "OK");
         }
 
         [Theory]
@@ -17,7 +17,7 @@ namespace Garletor.Tools.Chainer.Tests
         [InlineData("-task install -uilevel sometimes")]
         public void BadLineExitsWithSyntaxError(string arguments)
         {
-            Machine.RunChainer(1, arguments, "Chainer");
+            Machine.RunChainer(1, arguments, "OK");
         }
     }
 }

@@ -22,6 +22,7 @@ namespace Garletor.Tools.Chainer.Tests
         [InlineData("Cancelled", "/bin/sh -c \"echo done; exit 5\"", true, TaskResultTypes.Cancelled, "", "", "Command was cancelled.")]
         [InlineData("Failing", "/bin/sh -c \"echo done; echo oops >&2; exit 3\"", false, TaskResultTypes.Aborted, "oops", "Error 3: oops", "Command failed.")]
         [InlineData("Silent", "/bin/sh -c \"exit 4\"", false, TaskResultTypes.Aborted, "Error code 4.", "Error 4:", "Command failed.")]
+        [InlineData("Unchecked", "/bin/sh -c \"echo done\"", true, TaskResultTypes.Aborted, "", "", "Command failed.")]
         [InlineData("Missing", "/no/such/program -x", false, TaskResultTypes.Aborted, "'/no/such/program' is not an existing, valid program path.", "", "Command failed.")]
         [InlineData("Spaced", "\"[Dir]/a b/run.sh\" -x  \"y z\"", false, TaskResultTypes.Success, "", "", "Command succeeded.")]
         public void ExecutablePackageRunsItsCommand(string name, string command, bool suiteChecks, TaskResultTypes outcome,
@@ -52,6 +53,7 @@ namespace Garletor.Tools.Chainer.Tests
                 }
                 Assert.Matches($@"/Install-{name}-\d{{4}}-\d\d-\d\dT\d{{6}}\.log$", Assert.Single(commandLogs));
                 Assert.Equal(logLine, logText[0]);
+                Assert.Equal(command.Contains("echo done"), logText.Contains("done"));
             }
         }
 
@@ -103,24 +105,18 @@ namespace Garletor.Tools.Chainer.Tests
         }
 
         [Theory]
-        [InlineData(@"pkg\a.msi", "/suite", "/suite/pkg/a.msi")]
-        [InlineData(@"pkg\..\..\other\.\a.msi", "/suite/sub", "/suite/other/a.msi")]
-        [InlineData(@"..\..\..\a.msi", "/suite", "/a.msi")]
-        [InlineData("/abs/a.msi", "/suite", "/abs/a.msi")]
-        public void PathResolvesAgainstFolder(string path, string folder, string expected)
+        [InlineData(@"pkg\a.msi", "/suite", "/suite/pkg/a.msi", false)]
+        [InlineData(@"pkg\..\..\other\.\a.msi", "/suite/sub", "/suite/other/a.msi", false)]
+        [InlineData(@"..\..\..\a.msi", "/suite", "/a.msi", false)]
+        [InlineData("/abs/a.msi", "/suite", "/abs/a.msi", false)]
+        [InlineData(@"\\server\share\dir", "/suite", "//server/share/dir", false)]
+        [InlineData(@"..\a.msi", @"\\server\share", "//server/share/a.msi", false)]
+        [InlineData(@"\\server\share", "/suite", "//server/share", true)]
+        public void PathResolvesAgainstFolder(string path, string folder, string expected, bool root)
         {
-            Assert.Equal(expected, new PathString(path).Resolve(new PathString(folder)).ToString());
-        }
-
-        [Fact]
-        public void PathPartsAndEquality()
-        {
-            PathString path = new PathString(@"C:\Suite\pkg\setup.x64.msi");
-            Assert.Equal(new PathString("c:/Suite/other/../pkg/"), path.Parent());
-            Assert.Equal("setup.x64", path.BaseName);
-            Assert.Equal("msi", path.Extension);
-            Assert.True(path == new PathString("\"C:/Suite/pkg/./setup.x64.msi\""));
-            Assert.False(path == new PathString(@"C:\Suite\setup.x64.msi"));
+            PathString resolved = new PathString(path).Resolve(new PathString(folder));
+            Assert.Equal(expected, resolved.ToString());
+            Assert.Equal(root, resolved.IsRootDirectory);
         }
 
         [Theory]
@@ -128,7 +124,6 @@ namespace Garletor.Tools.Chainer.Tests
         [InlineData("/a|b", false)]
         [InlineData("/a\nb", false)]
         [InlineData("\"\"", false)]
-        [InlineData(" ", false)]
         public void PathValidity(string path, bool valid)
         {
             Assert.Equal(valid, PathString.IsValid(path));

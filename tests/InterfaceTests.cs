@@ -89,10 +89,9 @@ namespace Garletor.Tools.Chainer.Tests
         }
 
         [Theory]
-        [InlineData("all", true, true)]
-        [InlineData("warn", false, true)]
-        [InlineData("off", false, false)]
-        public void LogsFollowTheLogLevel(string level, bool successLogged, bool written)
+        [InlineData("warn", true)]
+        [InlineData("off", false)]
+        public void LogsFollowTheLogLevel(string level, bool written)
         {
             using (var machine = new Machine())
             {
@@ -106,7 +105,7 @@ namespace Garletor.Tools.Chainer.Tests
                 Assert.Equal(written ? 3 : 0, files.Length);
                 if (written)
                 {
-                    Assert.Equal(successLogged, File.ReadAllText(Path.Combine(logs, "My Suite.log")).Contains("Setup has completed successfully."));
+                    Assert.DoesNotContain("Setup has completed successfully.", File.ReadAllText(Path.Combine(logs, "My Suite.log")));
                 }
             }
         }

@@ -95,16 +95,17 @@ namespace Garletor.Tools.Chainer.Tests
         }
 
         /// <summary>
-        /// Runs Chainer.exe with Mono and checks its exit code, answering with Return, as a person
-        /// would, each window titled boxTitle that it shows.
+        /// Runs Chainer.exe with Mono, checks its exit code and gives its output, clicking, as a
+        /// person would, each button whose text matches the pattern buttons that it shows.
         /// </summary>
-        public static void RunChainer(int expectedExitCode, string arguments, string boxTitle = null)
+        public static string RunChainer(int expectedExitCode, string arguments, string buttons = null)
         {
-            int exitCode = Execute("mono", $"\"{Path.Combine(Bin, "Chainer.exe")}\" {arguments}", out string output, boxTitle);
+            int exitCode = Execute("mono", $"\"{Path.Combine(Bin, "Chainer.exe")}\" {arguments}", out string output, buttons);
             Assert.True(exitCode == expectedExitCode, $"Chainer.exe {arguments} exited with {exitCode}.\n{output}");
+            return output;
         }
 
-        public static int Execute(string program, string arguments, out string output, string boxTitle = null)
+        public static int Execute(string program, string arguments, out string output, string buttons = null)
         {
             ProcessStartInfo info = new ProcessStartInfo(program, arguments)
             {
@@ -118,9 +119,9 @@ namespace Garletor.Tools.Chainer.Tests
                 var standard = process.StandardOutput.ReadToEndAsync();
                 while (!process.WaitForExit(500))
                 {
-                    if (boxTitle != null)
+                    if (buttons != null)
                     {
-                        Execute("sh", $"-c \"for w in $(xdotool search --onlyvisible --name '^{boxTitle}$'); do xdotool key --window $w Return; done\"", out _);
+                        Execute("sh", $"-c \"for w in $(xdotool search --onlyvisible --name '^({buttons})$'); do xdotool mousemove --window $w 3 3 click 1; done\"", out _);
                     }
                     Assert.True(process.StartTime.AddMinutes(2) > DateTime.Now, program + " " + arguments + " did not end.");
                 }

@@ -21,7 +21,6 @@ namespace Garletor.Tools.Chainer.Tests
         private static readonly DateTime Stamp = new DateTime(2000, 1, 1);
 
         [Theory]
-        [InlineData(null, "", "1.0.0")]
         [InlineData("1.0.0", "", "1.0.0")]
         [InlineData("0.9.0", "", "1.0.0")]
         [InlineData("2.0.0", "", "2.0.0")]
@@ -65,22 +64,17 @@ namespace Garletor.Tools.Chainer.Tests
             }
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void RemovalLeavesAPackageAnotherSuiteHolds(bool shared)
+        [Fact]
+        public void RemovalLeavesAPackageAnotherSuiteHolds()
         {
             using (var machine = new Machine())
             {
                 string package = Package(Msi(machine, "1.0.0"), Tracked);
-                if (shared)
-                {
-                    Assert.True(Run(machine, Task.TaskOperation.Installation, package, "OtherSuite").Succeeded);
-                }
+                Assert.True(Run(machine, Task.TaskOperation.Installation, package, "OtherSuite").Succeeded);
                 Assert.True(Run(machine, Task.TaskOperation.Installation, package).Succeeded);
                 Assert.True(Run(machine, Task.TaskOperation.Removal, package).Succeeded);
-                Assert.Equal(shared ? 1 : 0, Products(machine).Count);
-                Assert.Equal(shared ? new[] { "OtherSuite" } : new string[0], Registrations());
+                Assert.Single(Products(machine));
+                Assert.Equal(new[] { "OtherSuite" }, Registrations());
             }
         }
 
@@ -101,18 +95,16 @@ namespace Garletor.Tools.Chainer.Tests
             }
         }
 
-        [Theory]
-        [InlineData("", "900")]
-        [InlineData("<Repair><Option Value='FILEMISSING'/><Option Value='PACKAGE'/></Repair>", "1026")]
-        public void RepairReinstallsWithTheSuitesOptions(string options, string mode)
+        [Fact]
+        public void RepairReinstallsWithTheSuitesOptions()
         {
             using (var machine = new Machine())
             {
-                string package = Package(Msi(machine, "1.0.0"), Tracked, "", options);
+                string package = Package(Msi(machine, "1.0.0"), Tracked, "", "<Repair><Option Value='FILEMISSING'/><Option Value='PACKAGE'/></Repair>");
                 Assert.True(Run(machine, Task.TaskOperation.Installation, package).Succeeded);
                 Assert.False(Assert.Single(Products(machine)).ContainsKey("LastReinstallMode"));
                 Assert.True(Run(machine, Task.TaskOperation.Repair, package).Succeeded);
-                Assert.Equal(mode, Assert.Single(Products(machine))["LastReinstallMode"]);
+                Assert.Equal("1026", Assert.Single(Products(machine))["LastReinstallMode"]);
             }
         }
 

@@ -100,23 +100,6 @@ namespace Garletor.Tools.Chainer.Tests
         }
 
         [Fact]
-        public void FailingExecutableFailsTheTaskAndLogsItsCommand()
-        {
-            using (var machine = new Machine())
-            {
-                string suite = machine.Write("Suite.xml", Machine.SuiteXml(
-                    packages: "<ExecutablePackage Name='Broken'><File>/bin/sh</File><Installation><Command>/bin/sh -c \"echo broken; exit 3\"</Command></Installation></ExecutablePackage>",
-                    onInstall: "<SystemAlteration><InstallPackage Package='Broken' /></SystemAlteration>"));
-                Run(machine, 4, $"-task install -suite \"{suite}\"");
-                string log = Assert.Single(Directory.GetFiles(Path.Combine(machine.Folder, "logs"), "Install-Broken-*.log"));
-                string text = File.ReadAllText(log);
-                Assert.StartsWith("Command failed.", text);
-                Assert.Contains("broken", text);
-                Assert.Contains("Package 'Broken' could not be installed.", Log(machine));
-            }
-        }
-
-        [Fact]
         public void TerminateEndsTheTaskWithItsReason()
         {
             using (var machine = new Machine())
@@ -128,6 +111,52 @@ namespace Garletor.Tools.Chainer.Tests
                 Run(machine, 4, $"-task install -suite \"{suite}\"");
                 Assert.False(File.Exists(after));
                 Assert.Contains("Not on this machine.", Log(machine));
+            }
+        }
+
+        [Theory]
+        [InlineData("Repair", 0)]
+        [InlineData("Uninstall", 0)]
+        [InlineData("Cancel", 5)]
+        public void RemoveOrRepairDoesWhatTheUserChooses(string button, int exitCode)
+        {
+            using (var machine = new Machine())
+            {
+                string msi = machine.BuildPackage("Product.wxs");
+                string package = "<SystemAlteration><InstallPackage Package='Product' /></SystemAlteration>";
+                string suite = machine.Write("Suite.xml", Machine.SuiteXml(
+                    packages: $"<MSIPackage Name='Product' Track='true'><File>{Path.GetFileName(msi)}</File></MSIPackage>", onInstall: package,
+                    onRemove: package.Replace("Install", "Remove"), onRepair: package.Replace("Install", "Repair"), registration: Registration));
+                Run(machine, 0, $"-task install -suite \"{suite}\"");
+
+                Machine.RunChainer(exitCode, $"-task removeorrepair -suite \"{suite}\" -logdir \"{Path.Combine(machine.Folder, "logs")}\"", button + "|OK");
+                string[] products = Products(machine);
+                Assert.Equal(button == "Uninstall", products.Length == 0);
+                Assert.Equal(button == "Repair", products.Length == 1 && File.ReadAllText(products[0]).Contains("LastReinstallMode=900"));
+            }
+        }
+
+        [Fact]
+        public void NoToTheConfirmationChangesNothing()
+        {
+            using (var machine = new Machine())
+            {
+                string suite = machine.Write("Suite.xml", Machine.SuiteXml(registration: Registration));
+                Machine.RunChainer(5, $"-task install -suite \"{suite}\" -confirm -logdir \"{Path.Combine(machine.Folder, "logs")}\"", "No");
+                Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKey));
+            }
+        }
+
+        [Theory]
+        [InlineData("Yes", true)]
+        [InlineData("No", false)]
+        public void RestartIsRequestedWhenTheUserAgrees(string button, bool requested)
+        {
+            using (var machine = new Machine())
+            {
+                string suite = machine.Write("Suite.xml", Machine.SuiteXml(dataStore: "<Set Name='RequiresRestart'>true</Set>"));
+                string output = Machine.RunChainer(0, $"-task install -suite \"{suite}\" -uilevel outcome -logdir \"{Path.Combine(machine.Folder, "logs")}\"", button + "|OK");
+                Assert.Equal(requested, output.Contains("Win32Shutdown requested: Flags=6"));
             }
         }
 

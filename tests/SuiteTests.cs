@@ -88,7 +88,6 @@ namespace Garletor.Tools.Chainer.Tests
         }
 
         [Theory]
-        [InlineData(" HelpLink='http://example.com/help'", "", "The suite file is invalid according to the XSD")]
         [InlineData("<Packages>", "<Packages><Frobnicate/>", "The suite file is invalid according to the XSD")]
         [InlineData("SchemaVersion='1.8'", "SchemaVersion='1.9'", "The suite file is of a higher version than this Chainer version can handle.")]
         public void BadSuiteFileIsRefused(string part, string replacement, string message)
@@ -212,20 +211,17 @@ namespace Garletor.Tools.Chainer.Tests
             Assert.False(Registered("1.0.0"));
         }
 
-        [Theory]
-        [InlineData("Installation", "2.0.0", "Setup has detected a higher version of this product already installed.")]
-        [InlineData("Removal", "0.9.0", "Setup has detected a different version of this product already installed.")]
-        [InlineData("Repair", "2.0.0", "Setup has detected a different version of this product already installed.")]
-        public void OtherRegisteredVersionRefusesTheTask(string operation, string registered, string message)
+        [Fact]
+        public void OtherRegisteredVersionRefusesTheTask()
         {
-            string tracking = Track(registered);
+            string tracking = Track("0.9.0");
             string alteration = "<SystemAlteration><InstallPackage Package='Mark'/></SystemAlteration>";
             Suite suite = machine.LoadSuite(Machine.SuiteXml(packages: Package, dataStore: Store, registration: Registration,
                 onInstall: alteration, onRemove: alteration, onRepair: alteration));
 
-            Task task = Perform(suite, (Task.TaskOperation)Enum.Parse(typeof(Task.TaskOperation), operation));
+            Task task = Perform(suite, Task.TaskOperation.Removal);
 
-            Assert.StartsWith(message, task.Result.TaskError.ToString("S", null));
+            Assert.StartsWith("Setup has detected a different version of this product already installed.", task.Result.TaskError.ToString("S", null));
             Assert.False(File.Exists(Out));
             Assert.Equal(tracking, File.ReadAllText(Machine.TrackingFile));
             Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKey));

@@ -36,6 +36,13 @@ namespace Garletor.Tools.Common
                 volume = path.Substring(0, 2);
                 path = path.Substring(2);
             }
+            else if (path.Length > 2 && Separators.Contains(path[0]) && Separators.Contains(path[1]))
+            {
+                // A UNC path: \\server\share is its volume, and it is always absolute.
+                string[] share = path.Substring(2).Split(Separators, 3);
+                volume = @"\\" + string.Join(@"\", share.Take(2));
+                path = share.Length > 2 ? @"\" + share[2] : "";
+            }
             rooted = path.Length > 0 && Separators.Contains(path[0]);
             endsWithSeparator = path.Length > 0 && Separators.Contains(path[path.Length - 1]);
             names = path.Split(Separators, StringSplitOptions.RemoveEmptyEntries);
@@ -62,9 +69,9 @@ namespace Garletor.Tools.Common
         /// <summary>The directories without the volume and the file name.</summary>
         public PathString Directories => new PathString("", rooted, DirectoryNames, true);
 
-        public bool IsAbsolute => rooted;
+        public bool IsAbsolute => rooted || volume.StartsWith(@"\\");
 
-        public bool IsRootDirectory => rooted && names.Length == 0;
+        public bool IsRootDirectory => IsAbsolute && names.Length == 0;
 
         /// <summary>The file name without its extension.</summary>
         public string BaseName => HasFileName ? Path.GetFileNameWithoutExtension(names.Last()) : "";
@@ -88,9 +95,9 @@ namespace Garletor.Tools.Common
         /// <summary>This path joined onto another; an absolute path stays as it is.</summary>
         public PathString Add(PathString path)
         {
-            if (path.rooted)
+            if (path.IsAbsolute)
             {
-                return new PathString(path.HasVolume ? path.volume : volume, true, path.names, path.endsWithSeparator);
+                return new PathString(path.HasVolume ? path.volume : volume, path.rooted, path.names, path.endsWithSeparator);
             }
             return new PathString(path.HasVolume ? path.volume : volume, rooted, names.Concat(path.names).ToArray(),
                 path.names.Length > 0 ? path.endsWithSeparator : endsWithSeparator);
@@ -113,7 +120,7 @@ namespace Garletor.Tools.Common
                     {
                         result.RemoveAt(result.Count - 1);
                     }
-                    else if (!rooted)
+                    else if (!IsAbsolute)
                     {
                         result.Add(name);
                     }
@@ -156,7 +163,7 @@ namespace Garletor.Tools.Common
         public override string ToString()
         {
             string separator = Path.DirectorySeparatorChar.ToString();
-            return volume + (rooted ? separator : "") + string.Join(separator, names) +
+            return volume.Replace(@"\", separator) + (rooted || IsAbsolute && names.Length > 0 ? separator : "") + string.Join(separator, names) +
                 (endsWithSeparator && names.Length > 0 ? separator : "");
         }
 
@@ -172,7 +179,7 @@ namespace Garletor.Tools.Common
                 return false;
             }
             PathString a = NormalForm(), b = other.NormalForm();
-            return string.Equals(a.volume, b.volume, StringComparison.OrdinalIgnoreCase) && a.rooted == b.rooted &&
+            return string.Equals(a.volume, b.volume, StringComparison.OrdinalIgnoreCase) && a.IsAbsolute == b.IsAbsolute &&
                 a.names.Length == b.names.Length && a.names.Zip(b.names, (x, y) => string.Equals(x, y, Comparison)).All(same => same);
         }
 

@@ -38,7 +38,7 @@ namespace Garletor.Tools.Common
         public TaskResultTypes Outcome { get; set; }
 
         /// <summary>The error; empty when there is none.</summary>
-        public Error TaskError { get; } = new Error("");
+        public Error TaskError { get; } = Error.None;
 
         public bool RebootIsRequired { get; }
 
@@ -60,6 +60,9 @@ namespace Garletor.Tools.Common
     /// <summary>An error: its code and message, and the command and the error that caused it.</summary>
     public class Error : IFormattable
     {
+        /// <summary>No error: the only one that reads as empty.</summary>
+        public static readonly Error None = new Error("");
+
         public Error(string message) : this(null, message, null, null)
         {
         }
@@ -87,7 +90,7 @@ namespace Garletor.Tools.Common
 
         public Error InnerError { get; }
 
-        public bool IsEmpty => Code == 0 && Message == "" && Exception == null && InnerError == null;
+        public bool IsEmpty => ReferenceEquals(this, None);
 
         /// <summary>
         /// "S", the form shown to the user, gives the message and those of the inner errors, one

@@ -77,7 +77,7 @@ namespace Garletor.Tools.Chainer
         /// <summary>
         /// Runs the steps: Forward goes to the next step, Backward to the previous one (before the
         /// first it stays there); a skipped step moves on the same way. A cancel or an error ends
-        /// the run with that result; otherwise it ends in success, needing a reboot if any step did.
+        /// the run with that result, and the session ending ends it as cancelled; otherwise it ends in success, needing a reboot if any step did.
         /// </summary>
         internal virtual void Run()
         {
@@ -93,6 +93,11 @@ namespace Garletor.Tools.Chainer
                 WorkflowDirection direction = WorkflowDirection.Forward;
                 for (int index = 0; index < steps.Count && !stopping;)
                 {
+                    if (Program.IsSystemShuttingDown)
+                    {
+                        Result = TaskResult.Cancel;
+                        return;
+                    }
                     StepEndingEventArgs ending = Launch(steps[index], direction);
                     if (ending.Result.Cancelled || !ending.Result.TaskError.IsEmpty)
                     {

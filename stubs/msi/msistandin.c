@@ -5,8 +5,8 @@
  *
  * Packages are read with libmsi. Installed products are plain key=value files named
  * <ProductCode>.product in $MSI_STANDIN_STATE (default /var/tmp/msi-standin). Operations report
- * their standard actions to the external UI handler and to the log, pausing $MSI_STANDIN_DELAY_MS
- * milliseconds (default 0) after each action. Strings are UTF-8 and buffer lengths count bytes;
+ * their standard actions, and an error record for a failure, to the external UI handler and to the
+ * log, pausing $MSI_STANDIN_DELAY_MS milliseconds (default 0) after each action. Strings are UTF-8 and buffer lengths count bytes;
  * return codes are Windows error numbers.
  */
 #include <libmsi.h>
@@ -33,6 +33,7 @@ enum {
     ERROR_INVALID_COMMAND_LINE = 1639
 };
 
+#define MSG_ERROR       0x01000000u     /* with MB_OK | MB_ICONERROR (0x10) as its style */
 #define MSG_ACTIONSTART 0x08000000u
 #define MSG_ACTIONDATA  0x09000000u
 #define MSG_PROGRESS    0x0A000000u
@@ -560,6 +561,8 @@ static int session_begin(Session *s, const char *name, const char *what, const c
     return ERROR_SUCCESS;
 }
 
+static gboolean send(Session *s, unsigned type, MSIHANDLE record, const char *kind, const char *text);
+
 static int session_end(Session *s, int rc) {
     const char *text = rc == ERROR_INVALID_PARAMETER ? "invalid parameter"
         : rc == ERROR_INSTALL_USEREXIT ? "cancelled by the user"
@@ -570,6 +573,11 @@ static int session_end(Session *s, int rc) {
         : rc == ERROR_INSTALL_PACKAGE_INVALID ? "the package lacks ProductCode or ProductVersion"
         : rc == ERROR_PRODUCT_VERSION ? "another version of this product is already installed"
         : rc == ERROR_INVALID_COMMAND_LINE ? "invalid command line" : rc ? "failed" : "completed";
+    if (rc && rc != ERROR_INSTALL_USEREXIT) {   /* a failure is reported to the UI first */
+        char number[16];
+        g_snprintf(number, sizeof number, "%d", rc);
+        send(s, MSG_ERROR | 0x10, record_new("Error [1]: [2].", 2, number, text), "Error", NULL);
+    }
     log_line(s, "=== %s: %s; return code %d ===", s->name, !rc && s->outcome ? s->outcome : text, rc);
     if (s->log) fclose(s->log);
     g_free(s->outcome); g_atomic_int_set(&busy, 0);
