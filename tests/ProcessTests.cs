@@ -129,7 +129,7 @@ namespace Garletor.Tools.Chainer.Tests
                     onRemove: package.Replace("Install", "Remove"), onRepair: package.Replace("Install", "Repair"), registration: Registration));
                 Run(machine, 0, $"-task install -suite \"{suite}\"");
 
-                Machine.RunChainer(exitCode, $"-task removeorrepair -suite \"{suite}\" -logdir \"{Path.Combine(machine.Folder, "logs")}\"", button + "|OK");
+                Run(machine, exitCode, $"-task removeorrepair -suite \"{suite}\"", button + "|OK");
                 string[] products = Products(machine);
                 Assert.Equal(button == "Uninstall", products.Length == 0);
                 Assert.Equal(button == "Repair", products.Length == 1 && File.ReadAllText(products[0]).Contains("LastReinstallMode=900"));
@@ -142,7 +142,7 @@ namespace Garletor.Tools.Chainer.Tests
             using (var machine = new Machine())
             {
                 string suite = machine.Write("Suite.xml", Machine.SuiteXml(registration: Registration));
-                Machine.RunChainer(5, $"-task install -suite \"{suite}\" -confirm -logdir \"{Path.Combine(machine.Folder, "logs")}\"", "No");
+                Run(machine, 5, $"-task install -suite \"{suite}\" -confirm", "No");
                 Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKey));
             }
         }
@@ -155,7 +155,7 @@ namespace Garletor.Tools.Chainer.Tests
             using (var machine = new Machine())
             {
                 string suite = machine.Write("Suite.xml", Machine.SuiteXml(dataStore: "<Set Name='RequiresRestart'>true</Set>"));
-                string output = Machine.RunChainer(0, $"-task install -suite \"{suite}\" -uilevel outcome -logdir \"{Path.Combine(machine.Folder, "logs")}\"", button + "|OK");
+                string output = Run(machine, 0, $"-task install -suite \"{suite}\" -uilevel outcome", button + "|OK");
                 Assert.Equal(requested, output.Contains("Win32Shutdown requested: Flags=6"));
             }
         }
@@ -180,9 +180,10 @@ namespace Garletor.Tools.Chainer.Tests
                 onInstall: "<SystemAlteration><InstallPackage Package='Paint' /></SystemAlteration>");
         }
 
-        private static void Run(Machine machine, int exitCode, string arguments)
+        /// <summary>Runs Chainer.exe with the logs in the folder: without a window, unless buttons are to be clicked.</summary>
+        private static string Run(Machine machine, int exitCode, string arguments, string buttons = null)
         {
-            Machine.RunChainer(exitCode, $"{arguments} -uilevel none -logdir \"{Path.Combine(machine.Folder, "logs")}\"");
+            return Machine.RunChainer(exitCode, $"{arguments}{(buttons == null ? " -uilevel none" : "")} -logdir \"{Path.Combine(machine.Folder, "logs")}\"", buttons);
         }
 
         private static string[] Products(Machine machine)

@@ -77,7 +77,8 @@ namespace Garletor.Tools.Chainer
         /// <summary>
         /// Runs the steps: Forward goes to the next step, Backward to the previous one (before the
         /// first it stays there); a skipped step moves on the same way. A cancel or an error ends
-        /// the run with that result, and the session ending ends it as cancelled; otherwise it ends in success, needing a reboot if any step did.
+        /// the run with that result, and the session ending ends it as cancelled; otherwise it
+        /// ends in success, needing a reboot if any step did.
         /// </summary>
         internal virtual void Run()
         {

@@ -6,8 +6,8 @@
  * Packages are read with libmsi. Installed products are plain key=value files named
  * <ProductCode>.product in $MSI_STANDIN_STATE (default /var/tmp/msi-standin). Operations report
  * their standard actions, and an error record for a failure, to the external UI handler and to the
- * log, pausing $MSI_STANDIN_DELAY_MS milliseconds (default 0) after each action. Strings are UTF-8 and buffer lengths count bytes;
- * return codes are Windows error numbers.
+ * log, pausing $MSI_STANDIN_DELAY_MS milliseconds (default 0) after each action. Strings are UTF-8
+ * and buffer lengths count bytes; return codes are Windows error numbers.
  */
 #include <libmsi.h>
 #include <glib.h>
