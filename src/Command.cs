@@ -154,6 +154,10 @@ namespace Garletor.Tools.Chainer
                     // reported.
                     Result = new TaskResult(new Error(program.Result.ExitCode, program.Result.ErrorOutput));
                 }
+                else
+                {
+                    Result.Outcome = TaskResultTypes.Success;
+                }
             }
             catch (System.IO.FileNotFoundException)
             {

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 using Microsoft.Win32;
 
@@ -108,7 +109,7 @@ namespace Garletor.Tools.Chainer
             // Read the registry and create one list of all variables. The last variable 
             // read with the same name, overwrites (supersedes) any previous entry. This 
             // implements the Windows' Session/User/Process scoping hierarchy.
-            OrderedDictionary<string, ExpansionInfo> allVars = new OrderedDictionary<string, ExpansionInfo>();
+            OrderedDictionary<string, ExpansionInfo> allVars = new OrderedDictionary<string, ExpansionInfo>( StringComparer.OrdinalIgnoreCase );
             // Order is significant: a User value replaces a System value of the same name, and a
             // Volatile value replaces both, because later additions overwrite earlier keys.
             allVars.AddMany( ReadEnvironmentVariables( EnvironmentRegistry.System   ) );
@@ -182,10 +183,9 @@ namespace Garletor.Tools.Chainer
                 // does not disturb the enumeration.
                 foreach ( DictionaryEntry entry in Environment.GetEnvironmentVariables() )
                 {
-                    // This uses a case-sensitive list lookup, while environment names are
-                    // case-insensitive, so a name whose casing differs from the registry's entry
-                    // is also removed.
-                    if ( !evaluationOrder.Contains( entry.Key as String ) )
+                    // Environment names are case-insensitive, so a name whose casing differs from
+                    // the registry's entry is kept.
+                    if ( !evaluationOrder.Contains( entry.Key as String, StringComparer.OrdinalIgnoreCase ) )
                         Environment.SetEnvironmentVariable( entry.Key as String, "" );
                 }
             }

@@ -389,6 +389,10 @@ namespace Garletor.Tools.Chainer
         // Controls the UI basic mode; cleared when the first message arrives after attaching.
         private bool isFirstTime = true;
 
+        // Set by Attach and cleared by Detach, so Detach reverts Attach's changes even when no
+        // message arrived in between.
+        private bool attached = false;
+
         // Methods.
 
         /// <summary>connects external UI to MSI.</summary>
@@ -428,6 +432,7 @@ namespace Garletor.Tools.Chainer
             progressInitialised = false;
             // A cancel left over from an earlier package must not abort this one.
             cancelled = false;
+            attached = true;
             Trace.WriteLine( "Out ExternalUIHandler.Attach" );
         }
 
@@ -438,7 +443,7 @@ namespace Garletor.Tools.Chainer
 
             // In a weird corner case, Detach() can be called even if Attach() was never run. This if check
             // prevents that from crashing.
-            if (! isFirstTime)
+            if (attached)
             {
                 // Revert changes to the message handling process.
                 InternalUI.RestoreUIHandler();
@@ -449,6 +454,7 @@ namespace Garletor.Tools.Chainer
 
                 // Revert the Attach()-set first time flag.
                 isFirstTime = true;
+                attached = false;
             }
 
             Trace.WriteLine( "Out ExternalUIHandler.Detach" );

@@ -203,9 +203,9 @@ namespace Garletor.Tools.Chainer {
     public static void RestoreUIHandler() {
       Trace.WriteLine("InternalUI.RestoreUIHandler");
       InstallUIRecordHandler dummyHandler;
-      // A filter of 0 is passed when the saved handler is put back; the handler this replaces is
-      // thrown away.
-      API.SetExternalUIRecord(previousHandler, 0, IntPtr.Zero, out dummyHandler);
+      // The saved handler is put back with the filter InstallUIHandler gives every handler, as the
+      // API does not return the earlier filter; the handler this replaces is thrown away.
+      API.SetExternalUIRecord(previousHandler, 0xffffffff, IntPtr.Zero, out dummyHandler);
     }
 
     /// <summary>

@@ -147,6 +147,7 @@ namespace Garletor.Tools.Chainer
                                 Logger.Log.Info("User chose Repair option.");
                                 break;
                             case DialogResult.Cancel:
+                                MessageBoxManager.Unregister();
                                 return (int)ExitCode.UserCancelled;
                         }
                         MessageBoxManager.Unregister();

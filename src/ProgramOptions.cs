@@ -329,11 +329,11 @@ namespace Garletor.Tools.Chainer
             // task
             if (ErrorText == null)
             {
-                // The task has no default and must be given. A switch given without a value would
-                // make ToLower throw here.
+                // The task has no default and must be given. A switch given without a value stores
+                // null, which is reported as a bad task.
                 if (OptionMap.ContainsKey("task"))
                 {
-                    var nextValue = OptionMap["task"].ToLower();
+                    var nextValue = OptionMap["task"]?.ToLower();
                     switch (nextValue)
                     {
                         case "install":

@@ -114,7 +114,7 @@ namespace Garletor.Tools.Chainer
 
             set
             {
-                if (this.max < 0)
+                if (value < 0)
                 {
                     throw new ArgumentOutOfRangeException("value");
                 }
@@ -135,7 +135,7 @@ namespace Garletor.Tools.Chainer
 
             set
             {
-                if (this.val < 0 || this.val > this.max)
+                if (value < 0 || value > this.max)
                 {
                     throw new ArgumentOutOfRangeException("value");
                 }
@@ -152,9 +152,9 @@ namespace Garletor.Tools.Chainer
 
         public void Increment(int n)
         {
-            // Clamps to the range 0 to max, so a value of 8 with max 10 and n of 5 gives 10. The
-            // label text is not refreshed here.
+            // Clamps to the range 0 to max, so a value of 8 with max 10 and n of 5 gives 10.
             this.val = Math.Max(0, Math.Min(this.max, this.val + n));
+            this.Text = String.Format(DISPLAY, this.val, this.max);
         }
         #endregion // ProgressCounter members
 
@@ -310,7 +310,7 @@ namespace Garletor.Tools.Chainer
 
             set
             {
-                if (this.max < 0)
+                if (value < 0)
                 {
                     throw new ArgumentOutOfRangeException("value");
                 }
@@ -328,7 +328,7 @@ namespace Garletor.Tools.Chainer
 
             set
             {
-                if (this.val < 0 || this.val > this.max)
+                if (value < 0 || value > this.max)
                 {
                     throw new ArgumentOutOfRangeException("value");
                 }

@@ -44,6 +44,7 @@ namespace Garletor.Tools.Chainer
 			try
 			{
 				ShowDialog();
+				Dispose();
 			}
 			catch( Exception )
 			{
@@ -89,6 +90,10 @@ namespace Garletor.Tools.Chainer
 			if( disposing && ( components != null ) )
 			{
 				components.Dispose();
+			}
+			if( disposing )
+			{
+				BackgroundImage?.Dispose();
 			}
 			base.Dispose( disposing );
 		}

@@ -72,8 +72,8 @@ namespace Garletor.Tools.Chainer
 					// Key found. Check type.
 					object current = table[ key ];
 					// A change of type only raises a warning, and the new value still replaces the
-					// old one.
-					if( current.GetType() != value.GetType() )
+					// old one. Null has no type, so it is never a change of type.
+					if( current != null && value != null && current.GetType() != value.GetType() )
 					{
 						Program.Logger.Log.Warn( String.Format( REPORT_TYPE_MISMATCH, key, current, current.GetType().FullName, value, value.GetType().FullName ) );
 					}
@@ -161,7 +161,7 @@ namespace Garletor.Tools.Chainer
 		const string REPORT_NO_KEY = "Data item '{0}' not found in symbol table.";
 		const string REPORT_BLANK_KEY = "Data item name cannot be blank.";
 
-		readonly ICollection<string> hiddenItems = new List<string>();
+		readonly ICollection<string> hiddenItems = new HashSet<string>( StringComparer.CurrentCultureIgnoreCase );
 
 		public SymbolTableFrame()
 			: base( StringComparer.CurrentCultureIgnoreCase )

@@ -166,8 +166,17 @@ namespace Wintellect.PowerCollections
     /// </summary>
     public class OrderedDictionary<TKey, TValue> : IDictionary<TKey, TValue>
     {
-        readonly Dictionary<TKey, int> positions = new Dictionary<TKey, int>();
+        readonly Dictionary<TKey, int> positions;
         readonly List<KeyValuePair<TKey, TValue>> items = new List<KeyValuePair<TKey, TValue>>();
+
+        public OrderedDictionary() : this(EqualityComparer<TKey>.Default)
+        { }
+
+        /// <summary>Keys are the same when the comparer says so; the first one stored is kept.</summary>
+        public OrderedDictionary(IEqualityComparer<TKey> comparer)
+        {
+            positions = new Dictionary<TKey, int>(comparer);
+        }
 
         public void AddMany(IEnumerable<KeyValuePair<TKey, TValue>> keysAndValues)
         {

@@ -70,11 +70,13 @@ namespace Garletor.Tools.Chainer.Tests
                         "<Set Name='All'>\"[D] [E] [R] [X] [Other]\"<DataRef Name='D' Item='Base'/><EnvironmentVariable Name='E' Variable='CHAINER_TEST_VAR'/>" +
                         @"<RegistryValue Name='R' Path='HKEY_CURRENT_USER\Software\ChainerTests\Folder'/><Expression Name='X'>6 * 7</Expression></Set>" +
                         "<Set Name='Services'>ChainerServices.DataStore[\"Base\"] + \"!\"<Reference NameSpace='Garletor.Tools.Chainer.Customisation'/></Set>" +
-                        "<Set Name='Xml'>new XmlDocument().Name<Reference NameSpace='System.Xml' Assembly='System.Xml.dll'/></Set>"));
+                        "<Set Name='Xml'>new XmlDocument().Name<Reference NameSpace='System.Xml' Assembly='System.Xml.dll'/></Set>" +
+                        "<Set Name='Secret'>\"open\"</Set><Set Name='SECRET' Hidden='true'>\"hush\"</Set>"));
 
                     Assert.Equal("data env reg 42 [Other]", suite.DataStore["All"]);
                     Assert.Equal("data!", suite.DataStore["Services"]);
                     Assert.Equal("#document", suite.DataStore["Xml"]);
+                    Assert.DoesNotContain("hush", suite.DataStore.ToString());
                 }
                 finally
                 {

@@ -76,12 +76,14 @@ namespace Garletor.Tools.Chainer.Tests
             }
         }
 
-        [Fact]
-        public void PublicPropertyOverridesDataStoreDefault()
+        [Theory]
+        [InlineData("\"red\"")]
+        [InlineData("null")]
+        public void PublicPropertyOverridesDataStoreDefault(string colour)
         {
             using (var machine = new Machine())
             {
-                string suite = machine.Write("Suite.xml", ColourSuite(machine));
+                string suite = machine.Write("Suite.xml", ColourSuite(machine, colour));
                 Run(machine, 0, $"-task install -suite \"{suite}\" Colour=blue");
                 Assert.Equal("blue", File.ReadAllText(Path.Combine(machine.Folder, "colour.txt")).Trim());
             }
@@ -172,10 +174,10 @@ namespace Garletor.Tools.Chainer.Tests
             }
         }
 
-        private static string ColourSuite(Machine machine)
+        private static string ColourSuite(Machine machine, string colour = "\"red\"")
         {
             return Machine.SuiteXml(
-                dataStore: "<Set Name='Colour'>\"red\"</Set>",
+                dataStore: $"<Set Name='Colour'>{colour}</Set>",
                 packages: $"<ExecutablePackage Name='Paint'><File>/bin/sh</File><Installation><Command>/bin/sh -c \"echo [C] &gt; '{Path.Combine(machine.Folder, "colour.txt")}'\"<DataRef Name='C' Item='Colour' /></Command></Installation></ExecutablePackage>",
                 onInstall: "<SystemAlteration><InstallPackage Package='Paint' /></SystemAlteration>");
         }
