@@ -169,9 +169,6 @@ namespace Wintellect.PowerCollections
         readonly Dictionary<TKey, int> positions;
         readonly List<KeyValuePair<TKey, TValue>> items = new List<KeyValuePair<TKey, TValue>>();
 
-        public OrderedDictionary() : this(EqualityComparer<TKey>.Default)
-        { }
-
         /// <summary>Keys are the same when the comparer says so; the first one stored is kept.</summary>
         public OrderedDictionary(IEqualityComparer<TKey> comparer)
         {
