@@ -90,9 +90,6 @@ namespace Garletor.Tools.Chainer
 			if( disposing && ( components != null ) )
 			{
 				components.Dispose();
-			}
-			if( disposing )
-			{
 				BackgroundImage?.Dispose();
 			}
 			base.Dispose( disposing );
