@@ -24,8 +24,7 @@ namespace Garletor.Tools.Chainer
 		/// </summary>
 		public void Read( TextReader reader )
 		{
-			string str = reader.ReadToEnd();
-			IList<string> arguments = new WordSplitter().Split( str );
+			IList<string> arguments = new WordSplitter().Split( reader.ReadToEnd() );
 			for( int index = 0; index < arguments.Count; index++ )
 			{
 				string arg = arguments[ index ];

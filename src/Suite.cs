@@ -1110,10 +1110,10 @@ namespace Garletor.Tools.Chainer
 			// Reference children are read.
 			expressionNode = expressionNode.Clone();
 			Expression<T> result = new Expression<T>(ParseTokenString(expressionNode));
-			foreach (XPathNavigator fileNode in expressionNode.SelectChildren(
+			foreach (XPathNavigator referenceNode in expressionNode.SelectChildren(
 				"Reference", SUITE_NAMESPACE)) {
-				string name = fileNode.GetAttribute("NameSpace", "");
-				string assemblyPath = ParsePathStringAttribute(fileNode, "Assembly");
+				string name = referenceNode.GetAttribute("NameSpace", "");
+				string assemblyPath = ParsePathStringAttribute(referenceNode, "Assembly");
 				// A Reference without an Assembly attribute is added by namespace alone. With one,
 				// the assembly path goes with it.
 				if (assemblyPath == "") {
@@ -1200,8 +1200,7 @@ namespace Garletor.Tools.Chainer
 		/// <param name="attributeName">The name of the attribute containing the string to parse.</param>
 		/// <returns>A parsed path string.</returns>
 		private string ParsePathStringAttribute(XPathNavigator elementNode, string attributeName) {
-			string pathString = elementNode.GetAttribute(attributeName, "");
-			return pathString;
+			return elementNode.GetAttribute(attributeName, "");
 		}
 
 		/// <summary>
@@ -1212,8 +1211,7 @@ namespace Garletor.Tools.Chainer
 		/// <param name="attributeName">The name of the attribute containing the string to parse.</param>
 		/// <returns>A parsed name string.</returns>
 		private string ParseNameStringAttribute(XPathNavigator elementNode, string attributeName) {
-			string pathString = elementNode.GetAttribute(attributeName, "");
-			return pathString;
+			return elementNode.GetAttribute(attributeName, "");
 		}
 
 		/// <summary>
