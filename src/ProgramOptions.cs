@@ -114,17 +114,17 @@ namespace Garletor.Tools.Chainer
             MSILogFlagChars['v'] = LogMode.verbose;
             MSILogFlagChars['o'] = LogMode.outOfDisk;
             MSILogFlagChars['i'] = LogMode.status;
-            MSILogFlagChars['c'] = LogMode.terminalProperties;
+            MSILogFlagChars['c'] = LogMode.commonData;
             MSILogFlagChars['e'] = LogMode.error;
             MSILogFlagChars['w'] = LogMode.nonFatalWarnings;
             MSILogFlagChars['a'] = LogMode.actionStart;
             MSILogFlagChars['r'] = LogMode.actionData;
-            MSILogFlagChars['m'] = LogMode.outOfMemoryBefore;
-            MSILogFlagChars['u'] = LogMode.outOfMemoryAfter;
-            MSILogFlagChars['p'] = LogMode.propertyChanges;
-            MSILogFlagChars['s'] = LogMode.statusInformation;
+            MSILogFlagChars['m'] = LogMode.fatalExit;
+            MSILogFlagChars['u'] = LogMode.userRequests;
+            MSILogFlagChars['p'] = LogMode.propertyDump;
+            MSILogFlagChars['s'] = LogMode.filesInUse;
             MSILogFlagChars['x'] = LogMode.moreDebuggingInfo;
-            MSILogFlagChars['0'] = 0;
+            MSILogFlagChars['0'] = LogMode.None;
             MSILogFlagChars['1'] = LogMode.wholeLog;
             MSILogFlagChars['n'] = LogMode.flushLines;
 
@@ -590,7 +590,7 @@ namespace Garletor.Tools.Chainer
             // The characters are OR-ed into flags only when every combination rule has passed. An
             // unknown character stops the parse with its own report. In that case flags still
             // holds the partial result, which the caller ignores.
-            flags = 0;
+            flags = LogMode.None;
             if (report == null)
             {
                 // basic parse

@@ -27,17 +27,17 @@ namespace Garletor.Tools.Msi
         public enum LogMode
         {
             None = 0,
-            outOfMemoryBefore = 0x0001,     // FATALEXIT
+            fatalExit = 0x0001,             // FATALEXIT
             error = 0x0002,                 // ERROR
             nonFatalWarnings = 0x0004,      // WARNING
-            outOfMemoryAfter = 0x0008,      // USER
+            userRequests = 0x0008,          // USER
             status = 0x0010,                // INFO
-            statusInformation = 0x0020,     // FILESINUSE
+            filesInUse = 0x0020,            // FILESINUSE
             outOfDisk = 0x0080,             // OUTOFDISKSPACE
             actionStart = 0x0100,           // ACTIONSTART
             actionData = 0x0200,            // ACTIONDATA
-            propertyChanges = 0x0400,       // PROPERTYDUMP
-            terminalProperties = 0x0800,    // COMMONDATA
+            propertyDump = 0x0400,          // PROPERTYDUMP
+            commonData = 0x0800,            // COMMONDATA
             verbose = 0x1000,               // VERBOSE
             moreDebuggingInfo = 0x2000,     // EXTRADEBUG
             wholeLog = 0x3FFF,              // every message kind
