@@ -726,9 +726,9 @@ namespace Garletor.Tools.Chainer
                     Trace.WriteLine(string.Format("REMOVE feature = {0}, state = {1}", 
                                                   feature, 
                                                   setting));
-                    // A REMOVE feature matches when it is absent or when the query returns -1, so
+                    // A REMOVE feature matches when it is absent or when the query returns UNKNOWN, so
                     // a feature unknown to the product does not force a reinstall.
-                    if (((int)setting != -1) && (setting != FeatureState.ABSENT))
+                    if ((setting != FeatureState.UNKNOWN) && (setting != FeatureState.ABSENT))
                     {
                         return false;
                     }
@@ -890,10 +890,10 @@ namespace Garletor.Tools.Chainer
                 {
                     view.FetchAll();
 
-                    // Expecting a single path.
-                    foreach (string[] pathItem in view)
+                    // Expecting a single row.
+                    foreach (string[] row in view)
                     {
-                        propertyValue = pathItem[0];
+                        propertyValue = row[0];
                     }
                 }
                 return propertyValue;
