@@ -39,7 +39,7 @@ namespace Garletor.Tools.Chainer
     public class EnvironmentBlock
     {
         // Type to use for update.
-        public EnviromentUpdateType UpdateType { get; set; }
+        public EnvironmentUpdateType UpdateType { get; set; }
 
         // Enumeration of the various areas of interest in the registry.
         enum EnvironmentRegistry
@@ -74,7 +74,7 @@ namespace Garletor.Tools.Chainer
         /// <summary>
         /// The type of update required, depending on the volatility of the environment.
         /// </summary>
-        public enum EnviromentUpdateType
+        public enum EnvironmentUpdateType
         {
             /// <summary>
             /// Initial or simple update of variables.
@@ -150,8 +150,8 @@ namespace Garletor.Tools.Chainer
             foreach ( string varName in evaluationOrder )
             {
                 // Set only? Or add new as well?
-                if ( ( UpdateType == EnviromentUpdateType.AddAndRemove ) ||
-                     ( UpdateType == EnviromentUpdateType.AddNew       ) ||
+                if ( ( UpdateType == EnvironmentUpdateType.AddAndRemove ) ||
+                     ( UpdateType == EnvironmentUpdateType.AddNew       ) ||
                      ( Environment.GetEnvironmentVariable( varName ) != null ) )
                 {
                     // This code has to expand vars, rather than set the unexpanded value directly.
@@ -176,8 +176,8 @@ namespace Garletor.Tools.Chainer
         /// </summary>
         private void RemoveDeletedVariables( IList<string> evaluationOrder )
         {
-            if ( ( UpdateType == EnviromentUpdateType.RemoveDeleted ) ||
-                 ( UpdateType == EnviromentUpdateType.AddAndRemove ) )
+            if ( ( UpdateType == EnvironmentUpdateType.RemoveDeleted ) ||
+                 ( UpdateType == EnvironmentUpdateType.AddAndRemove ) )
             {
                 // GetEnvironmentVariables returns a snapshot, so deleting entries inside this loop
                 // does not disturb the enumeration.

@@ -168,8 +168,7 @@ namespace Garletor.Tools.Chainer
                     if (TaskOperationNames.Verb(argumentReader.Task) == "removeorrepair")
                     {
                         Logger.Log.Error("RemoveOrRepair was specified with no User Interface. Specify the operation required or enable the full UI so the user can choose the operation.");
-                        // 1 is the value of ExitCode.CommandLineSyntax.
-                        return 1;
+                        return (int)ExitCode.CommandLineSyntax;
                     }
                 }
 
@@ -438,9 +437,9 @@ namespace Garletor.Tools.Chainer
             {
                 // Asks Windows Update whether a reboot is pending. If that COM class is
                 // unavailable or any call fails, the result is treated as no reboot.
-                Type ct = Type.GetTypeFromProgID("Microsoft.Update.SystemInfo");
-                object ob = Activator.CreateInstance(ct);
-                bRebootPending = (bool)ct.InvokeMember("RebootRequired", BindingFlags.GetProperty, null, ob, new object[] { });
+                Type systemInfoType = Type.GetTypeFromProgID("Microsoft.Update.SystemInfo");
+                object systemInfo = Activator.CreateInstance(systemInfoType);
+                bRebootPending = (bool)systemInfoType.InvokeMember("RebootRequired", BindingFlags.GetProperty, null, systemInfo, new object[] { });
             }
             catch (Exception e)
             {
