@@ -34,7 +34,7 @@ namespace Garletor.Tools.Chainer
     {
         #region External CommandID enumeration
 
-        /// <summary>Values for UI command IDs from MsiUserIO.h.</summary>
+        /// <summary>Values for UI command IDs from WinUser.h.</summary>
         public enum CommandID
         {
             /// <summary>Console "OK".</summary>
@@ -107,9 +107,9 @@ namespace Garletor.Tools.Chainer
         #endregion
 
         // Init and Terminate events.
-        /// <summary>Called when the command line passed to MsiInstall specified Installer message level INSTALLMESSAGE_INITIALIZE. </summary>
+        /// <summary>Called when the command line passed to MsiInstallProduct specified Installer message level INSTALLMESSAGE_INITIALIZE. </summary>
         public event EventHandler<MessageEventArgs> Initialise;
-        /// <summary>Called when the command line passed to MSIInstall specified Installer message level INSTALLMESSAGE_TERMINATE.</summary>
+        /// <summary>Called when the command line passed to MsiInstallProduct specified Installer message level INSTALLMESSAGE_TERMINATE.</summary>
         public event EventHandler<MessageEventArgs> Terminate;
 
         // Source event.
@@ -177,11 +177,11 @@ namespace Garletor.Tools.Chainer
                 return (int)CommandID.Cancel;
             }
 
-            // Unknown message types return 0, which leaves them to the internal UI.
+            // Unknown message types return Unhandled, which leaves them to the internal UI.
             if (!Enum.IsDefined( typeof( InstallMessage ), messageType & MessageMask ))
             {
                 Debug.WriteLine( "Type not defined: " + (messageType & MessageMask) );
-                return 0;
+                return MessageEventArgs.Unhandled;
             }
             InstallMessage action = (InstallMessage)(messageType & MessageMask);
 
@@ -221,7 +221,7 @@ namespace Garletor.Tools.Chainer
                         if ((null == messageRecord) || (0 == messageRecord.Count))
                         {
                             // Progress records without a mode field carry nothing to act on.
-                            ret = 0;
+                            ret = MessageEventArgs.Unhandled;
                             break;
                         }
 
@@ -237,7 +237,7 @@ namespace Garletor.Tools.Chainer
                             case "1":
                                 if (!progressInitialised)
                                 {
-                                    ret = 0;
+                                    ret = MessageEventArgs.Unhandled;
                                     break;
                                 }
                                 ret = CallMessageHandler( ProgressAction, new MessageProgressActionEventArgs( messageType, messageRecord ) );
@@ -245,7 +245,7 @@ namespace Garletor.Tools.Chainer
                             case  "2":
                                 if (!progressInitialised)
                                 {
-                                    ret = 0;
+                                    ret = MessageEventArgs.Unhandled;
                                     break;
                                 }
                                 ret = CallMessageHandler( ProgressReport, new MessageProgressReportEventArgs( messageType, messageRecord ) );
@@ -253,14 +253,14 @@ namespace Garletor.Tools.Chainer
                             case "3":
                                 if (!progressInitialised)
                                 {
-                                    ret = 0;
+                                    ret = MessageEventArgs.Unhandled;
                                     break;
                                 }
                                 ret = CallMessageHandler( ProgressAddition, new MessageProgressAdditionEventArgs( messageType, messageRecord ) );
                                 break;
                             default:
                                 Debug.WriteLine( "UI Handler Progress message with unrecognized mode: " + messageRecord[ 0 ] );
-                                ret = 0;
+                                ret = MessageEventArgs.Unhandled;
                                 break;
                         }
                         break;
@@ -281,7 +281,7 @@ namespace Garletor.Tools.Chainer
                                 ret = CallMessageHandler( ShowCancel, new MessageShowCancelEventArgs( messageType, messageRecord ) );
                                 break;
                             default:
-                                ret = 0;
+                                ret = MessageEventArgs.Unhandled;
                                 break;
                         }
                         break;
@@ -335,7 +335,7 @@ namespace Garletor.Tools.Chainer
 
                     // Or default.
                     default:
-                        ret = 0;
+                        ret = MessageEventArgs.Unhandled;
                         break;
                 }
             }

@@ -28,8 +28,8 @@ namespace Garletor.Tools.Chainer {
         Trace.WriteLine("InternalUI.OwnerWindow.get");
         IntPtr window = IntPtr.Zero;
         InstallUILevel level = default(InstallUILevel);
-        // The call is made only to read back the current owner window; the level passed in is 0.
-        API.SetInternalUI(0, IntPtr.Zero, ref level, ref window);
+        // The call is made only to read back the current owner window; the level passed in is NoChange.
+        API.SetInternalUI(InstallUILevel.NoChange, IntPtr.Zero, ref level, ref window);
         return window;
       }
 
@@ -38,7 +38,7 @@ namespace Garletor.Tools.Chainer {
         InstallUILevel old = default(InstallUILevel);
         // The same variable is both the new window passed in and the out slot for the old one, so
         // after the call value holds the previous owner.
-        API.SetInternalUI(0, value, ref old, ref value);
+        API.SetInternalUI(InstallUILevel.NoChange, value, ref old, ref value);
       }
     }
 
@@ -56,11 +56,11 @@ namespace Garletor.Tools.Chainer {
     /// <summary>
     /// Sets or gets how the setup know should display its user interface
     ///</summary><remarks>
-    /// By default, Windows Installer processes commands as if UserInterface were set to basic silent. To change this behavior, use the $seeInstallUILevel.Set function.
+    /// By default, Windows Installer processes commands as if UserInterface were set to basic silent. To change this behavior, use MsiSetInternalUI.
     /// 
     /// To silence dialog boxes, including error dialogue boxes, you must combine the silent option with one of the other options.
     /// 
-    /// To display only error and warning dialog boxes in full user interface mode, or a single modal alert dialog box in reduced and basic user interface mode, use the msiInstallUILevelEndDialog option. Failure to combine it with one of the other options results in no user interface. Once you combine that option with one of the user interface options, the following applies:
+    /// To display only error and warning dialog boxes in full user interface mode, or a single modal alert dialog box in reduced and basic user interface mode, use the InstallUILevel.EndDialog option. Failure to combine it with one of the other options results in no user interface. Once you combine that option with one of the user interface options, the following applies:
     /// 
     /// In full user interface mode, if an error occurs, a modal dialog box appears instead of the normal progress bar and a modal cancel dialog box appears if the user clicks Cancel.
     /// 
@@ -68,21 +68,21 @@ namespace Garletor.Tools.Chainer {
     /// 
     /// In basic user interface mode, certain actions, such as a User account control (UAC) prompt, can cause a modal window to be displayed regardless of the display setting for basic user interface. Setting the user interface level prevents an alert box from displaying in basic user interface mode.
     /// 
-    /// If neither user interface level option nor the msiInstallUILevelEndDialog option is selected, no user interface is provided except when installing a product that requires source resolution or authentication.
+    /// If neither user interface level option nor the InstallUILevel.EndDialog option is selected, no user interface is provided except when installing a product that requires source resolution or authentication.
     /// 
     /// Basic user interface display does not mean that the user needs to answer questions. It just means that less complete user interfaces are acceptable.
     /// 
-    /// To select full user interface, combine msiInstallUILevelFull with the msiInstallUILevelEndDialog option.
+    /// To select full user interface, combine InstallUILevel.Full with the InstallUILevel.EndDialog option.
     /// 
-    /// To select reduced user interface, use msiInstallUILevelReduced.
+    /// To select reduced user interface, use InstallUILevel.Reduced.
     /// 
-    /// To select basic user interface, use msiInstallUILevelBasic.
+    /// To select basic user interface, use InstallUILevel.Basic.
     /// 
-    /// To select progress only, use msiInstallUILevelProgressOnly. The user interface in this mode is the same as basic user interface mode, except can be explicitly used to ensure nonuser interactive mode.
+    /// To select progress only, use InstallUILevel.ProgressOnly. The user interface in this mode is the same as basic user interface mode, except can be explicitly used to ensure nonuser interactive mode.
     /// 
-    /// To select silent, use msiInstallUILevelSilent.
+    /// To select silent, use InstallUILevel.None.
     /// 
-    /// Using the msiInstallUILevelSilent option does not mean that no user interface is displayed. If the install requires source resolution or authentication, the user interface is displayed even in silent mode. To disable the user interface when performing a silent installation, combine the msiInstallUILevelSilent option with the msiInstallUILevelHideCancel option.
+    /// Using the InstallUILevel.None option does not mean that no user interface is displayed. If the install requires source resolution or authentication, the user interface is displayed even in silent mode. To disable the user interface when performing a silent installation, combine the InstallUILevel.None option with the InstallUILevel.HideCancel option.
     /// </remarks>
     /// <exception cref="MSIException">The internal ui value retrieved is invalid. -or- A previously unknown internal ui value was retrieved.</exception>
     public static InstallUILevel UILevel {
@@ -90,9 +90,9 @@ namespace Garletor.Tools.Chainer {
         Trace.WriteLine("InternalUI.UILevel.get");
         IntPtr dummyWindow = IntPtr.Zero;
         InstallUILevel level = default(InstallUILevel);
-        // Passing level 0 with a zero window reads the current level back through the ref
+        // Passing NoChange with a zero window reads the current level back through the ref
         // argument.
-        API.SetInternalUI(0, IntPtr.Zero, ref level, ref dummyWindow);
+        API.SetInternalUI(InstallUILevel.NoChange, IntPtr.Zero, ref level, ref dummyWindow);
         return level;
       }
 
@@ -117,7 +117,7 @@ namespace Garletor.Tools.Chainer {
     /// <summary>
     /// Used to set internal user interface level so that this program and any programs it invokes can display a full user interface.
     /// </summary>
-    /// <remarks>Equivaluent to passing msiInstallUILevelFull | msiInstallUILevelReduced to ($seeSetInternalUI). This passes Installer maximum level user interface allowing the display of dialog boxes.</remarks>
+    /// <remarks>Equivaluent to passing InstallUILevel.Full to MsiSetInternalUI. This passes Installer maximum level user interface allowing the display of dialog boxes.</remarks>
     public static void SetUIFull() {
       // The end dialog flag comes from EndDialogShown, so set that property before calling this or
       // it has no effect.
@@ -127,7 +127,7 @@ namespace Garletor.Tools.Chainer {
     /// <summary>
     /// Used to set internal user interface level so that this program and any programs it invokes can display a reduced user interface limits the user interface display within the restriction of the setup; no modal dialog boxes are displayed by this program.
     /// </summary>
-    /// <remarks>Equivaluent to passing $seeInstallUILevel.Reduced to ($seeSetInternalUI).</remarks>
+    /// <remarks>Equivaluent to passing InstallUILevel.Reduced to MsiSetInternalUI.</remarks>
     public static void SetUIReduced() {
       UILevel = InstallUILevel.Reduced | (EndDialogShown ? InstallUILevel.EndDialog : 0);
     }
@@ -136,31 +136,31 @@ namespace Garletor.Tools.Chainer {
     /// Used to set internal user interface level so that this program and any programs it invokes can display a basic user interface that limits the user interface display within the restriction of the setup; no modal dialogs are displayed by this program.
     /// </summary>
     /// <param name="showCancelButton">Indicates whether to display (true) or hide (false) the cancel button</param>
-    /// <remarks>Equivaluent to passing $seeInstallUILevel.Basic (or $seeInstallUILevel.Basic | $seeInstallUILevel.HideCancel if the cancel button is to be hidden) to ($seeSetInternalUI). Basic level user interface allows an application to display a simple non-modal progress dialog, an alert dialog and error dialogs.</remarks>
+    /// <remarks>Equivaluent to passing InstallUILevel.Basic (or InstallUILevel.Basic | InstallUILevel.HideCancel if the cancel button is to be hidden) to MsiSetInternalUI. Basic level user interface allows an application to display a simple non-modal progress dialog, an alert dialog and error dialogs.</remarks>
     public static void SetUIBasic(bool showCancelButton) {
       // The cancel flag is inverted: HideCancel is added only when showCancelButton is false.
-      UILevel = (InstallUILevel)((int)InstallUILevel.Basic | (EndDialogShown ? (int)InstallUILevel.EndDialog : 0) | (int)(showCancelButton ? 0 : InstallUILevel.HideCancel));
+      UILevel = InstallUILevel.Basic | (EndDialogShown ? InstallUILevel.EndDialog : 0) | (showCancelButton ? 0 : InstallUILevel.HideCancel);
     }
 
     /// <summary>
     /// Used to set internal user interface level so that this program and any programs it invokes can display only a progress display.
     /// </summary>
     /// <param name="showCancelButton">Indicates whether to display (true) or hide (false) the cancel button</param>
-    /// <remarks>Equivaluent to passing $seeInstallUILevel.Basic | $seeInstallUILevel.ProgressOnly (or with $seeInstallUILevel.HideCancel added if the cancel button is to be hidden) to ($seeSetInternalUI). Notification of progress but no user interface at all. No user input is required. Invalid in a client, will act as quiet internally.</remarks>
-    public static void SetUIProgressOnly(bool showCancelButton) { // msiInstallUILevelProgressOnly
+    /// <remarks>Equivaluent to passing InstallUILevel.Basic | InstallUILevel.ProgressOnly (or with InstallUILevel.HideCancel added if the cancel button is to be hidden) to MsiSetInternalUI. Notification of progress but no user interface at all. No user input is required. Invalid in a client, will act as quiet internally.</remarks>
+    public static void SetUIProgressOnly(bool showCancelButton) {
         // ProgressOnly is combined with Basic, not used alone, and HideCancel is added only when
         // the button is to be hidden.
-        UILevel = (InstallUILevel)((int)InstallUILevel.Basic | (int)InstallUILevel.ProgressOnly | (EndDialogShown ? (int)InstallUILevel.EndDialog : 0) | (int)(showCancelButton ? 0 : InstallUILevel.HideCancel));
+        UILevel = InstallUILevel.Basic | InstallUILevel.ProgressOnly | (EndDialogShown ? InstallUILevel.EndDialog : 0) | (showCancelButton ? 0 : InstallUILevel.HideCancel);
     }
 
     /// <summary>
     /// Used to set internal user interface level so that this program and any programs it invokes cannot display any dialog.
     /// </summary>
     /// <param name="showSourceResolutionDialogs">Indicates whether to display (true) or hide (false) any dialogs from resolving source of install or performing authorization.</param>
-    /// <remarks>Equivaluent to passing $seeInstallUILevel.None (or $seeInstallUILevel.None | $seeInstallUILevel.ResolveSource if the source resolution dialog is to be displayed) to ($seeSetInternalUI).</remarks>
+    /// <remarks>Equivaluent to passing InstallUILevel.None (or InstallUILevel.None | InstallUILevel.ResolveSource if the source resolution dialog is to be displayed) to MsiSetInternalUI.</remarks>
     public static void DisableUI(bool showSourceResolutionDialogs) {
       // ResolveSource is added only on request; without it no source resolution dialog appears.
-      UILevel = (InstallUILevel)((int)InstallUILevel.None | (EndDialogShown ? (int)InstallUILevel.EndDialog : 0) | (int)(showSourceResolutionDialogs ? InstallUILevel.ResolveSource : 0));
+      UILevel = InstallUILevel.None | (EndDialogShown ? InstallUILevel.EndDialog : 0) | (showSourceResolutionDialogs ? InstallUILevel.ResolveSource : 0);
     }
 
     /// <summary>
@@ -174,7 +174,7 @@ namespace Garletor.Tools.Chainer {
     }
 
     /// <summary>
-    /// Specifies the owner window of Microsoft Windows Installer by specifying one of the window message handler callback functions Garletor.Tools.Msi.Message.External.InstallUIHandlerHandler ( returns Int32 ) or Garletor.Tools.Msi.Message.External.FullInstallUIHandlerHandler  (Returns Int32).
+    /// Specifies the owner window of Microsoft Windows Installer by specifying a window message handler callback function, an API.InstallUIRecordHandler (returns Int32).
     /// </summary>
     /// <param name="newUIHandler">A delegate reference to a caller-defined function that Windows Installer calls for each internal user interface event to be processed.</param>
     /// <remarks><para> You can use this function to set Windows Installer ownership instead of the usual classes calls when:</para>
@@ -192,7 +192,7 @@ namespace Garletor.Tools.Chainer {
 
 
     /// <summary>
-    /// Specifies the owner window of Microsoft Windows Installer by specifying one of the window message handler callback functions Garletor.Tools.Msi.Message.External.InstallUIHandlerHandler ( returns Int32 ) or Garletor.Tools.Msi.Message.External.FullInstallUIHandlerHandler  (Returns Int32).
+    /// Specifies the owner window of Microsoft Windows Installer by specifying a window message handler callback function, an API.InstallUIRecordHandler (returns Int32).
     /// </summary>
     /// <remarks><para> You can use this function to set Windows Installer ownership instead of the usual classes calls when:</para>
     /// <para>Replacing the Windows Installer user interface with your own user interface.</para>

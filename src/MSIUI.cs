@@ -150,7 +150,7 @@ namespace Garletor.Tools.Chainer
             desc.AppendLine( "Step on ActionData ? " + (incrementOnActionData ? "yes" : "no") );
             desc.AppendLine( "Increment size: " + incrementMagnitude );
             desc.AppendLine( externalUI.ToString() );
-            desc.AppendLine( ((object) progressControl).ToString() );
+            desc.AppendLine( progressControl.ToString() );
             return desc.ToString().Trim();
         }
 
