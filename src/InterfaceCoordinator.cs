@@ -128,9 +128,9 @@ namespace Garletor.Tools.Chainer {
 
     private object CreateCustomUIObject(string className) {
       // Custom UI assemblies are looked up beside the running assembly.
-      PathString thisDirectory = new PathString(Assembly.GetExecutingAssembly().Location);
+      PathString executingAssemblyPath = new PathString(Assembly.GetExecutingAssembly().Location);
       try {
-        PathString assemblyFile = thisDirectory.Parent().Add(new PathString(uiSettings.CustomUIAssemblyName));
+        PathString assemblyFile = executingAssemblyPath.Parent().Add(new PathString(uiSettings.CustomUIAssemblyName));
         // The dll extension is added only when missing, so "Custom" and "Custom.dll" load the same
         // file.
         if (!String.Equals(assemblyFile.Extension, "dll", StringComparison.OrdinalIgnoreCase)) {

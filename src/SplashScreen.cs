@@ -51,7 +51,7 @@ namespace Garletor.Tools.Chainer
 			}
 		}
 
-		private void SplashScreen_Activated( object sender, EventArgs e )
+		private void SplashScreen_Shown( object sender, EventArgs e )
 		{
 			Opacity = 0;
 			Visible = true;
@@ -119,7 +119,7 @@ namespace Garletor.Tools.Chainer
 			this.Name = "SplashScreen";
 			this.ShowInTaskbar = false;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-			this.Shown += new System.EventHandler( this.SplashScreen_Activated );
+			this.Shown += new System.EventHandler( this.SplashScreen_Shown );
 			this.ResumeLayout( false );
 
 		}
