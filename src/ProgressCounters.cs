@@ -153,8 +153,7 @@ namespace Garletor.Tools.Chainer
         public void Increment(int n)
         {
             // Clamps to the range 0 to max, so a value of 8 with max 10 and n of 5 gives 10.
-            this.val = Math.Max(0, Math.Min(this.max, this.val + n));
-            this.Text = String.Format(DISPLAY, this.val, this.max);
+            Value = Math.Max(0, Math.Min(this.max, this.val + n));
         }
         #endregion // ProgressCounter members
 
